@@ -36,17 +36,6 @@ namespace GarreDex.Protocol
         Indatable
     }
 
-    /// <summary>Extrait en lecture seule des créances du projet de clôture (D.2) .</summary>
-    public sealed record BordereauCreance(
-        string TieID,
-        string TieRaisonSociale,
-        string TieTelephone,
-        decimal Du,
-        decimal Solde,
-        DateOnly? Date,
-        SourceDateCreance Source,
-        int? AgeJours);
-
     /// <summary>Une tranche telle que l'officine l'affiche  .</summary>
     public sealed record TrancheCreance(string Cle, string Libelle, int Nombre, decimal Du);
 }

@@ -6,7 +6,7 @@ namespace GarreDex.Protocol;
 public enum EtatCouverture
 {
     Inconnue,
-    EnCours,
-    Imminente,
+    Couvert,
+    BientotFini,
     Echue,
 }

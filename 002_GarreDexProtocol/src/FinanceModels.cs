@@ -2,9 +2,6 @@ using GarreDex.Protocol.Adherents;
 
 namespace GarreDex.Protocol;
 
-/// <summary>Tranche d'agrégation CNAS utilisée par <c>CreancesResume</c>.</summary>
-public sealed record TrancheCreance(string Cle, string Libelle, int Nb, decimal Montant);
-
 /// <summary>
 /// Résumé créances CNAS.
 /// </summary>

@@ -130,7 +130,7 @@ public static class RapprochementBordereau
             // at all, this branch is skipped and every invoice ends up rejected below.
             return new RejetsBordereau(
                 numBord,
-                CorrelationComplete: true,
+                JournalPublie: true,
                 attendues.Count,
                 0,
                 totalAttendu,
@@ -173,7 +173,7 @@ public static class RapprochementBordereau
         // the rejected ones.
         return new RejetsBordereau(
             numBord,
-            CorrelationComplete: true,
+            JournalPublie: true,
             attendues.Count,
             lignesTriees.Count - lignes.Count,
             totalAttendu,

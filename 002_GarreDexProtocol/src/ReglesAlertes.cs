@@ -68,7 +68,7 @@ public static class ReglesAlertes
             // sentence when AgeJours is null.
             yield return new Alerte(
                 Cle: $"chifa-perime:{liste.Nom}:{liste.Verdict}",
-                Genre: "chifa-perime",
+                Type: "chifa-perime",
                 Gravite: critique ? "critique" : "attention",
                 Titre: critique && liste.AgeJours is { } age
                     ? $"{liste.Nom} : {Presentation.Accord.Nom(age, "jour", null)} de retard"
@@ -110,7 +110,7 @@ public static class ReglesAlertes
         // given and is not checked.
         return new Alerte(
             Cle: $"droits-expirent:{annee}-S{semaine:00}",
-            Genre: "droits-expirent",
+            Type: "droits-expirent",
             Gravite: "attention",
             Titre: nombre == 1
                 ? "1 assuré perd ses droits bientôt"
@@ -142,14 +142,14 @@ public static class ReglesAlertes
         // lowercased label, and the decision date is appended only when it is known.
         return new Alerte(
             Cle: $"avis-cm:{numFact}:{decision}",
-            Genre: "avis-cm",
+            Type: "avis-cm",
             Gravite: DecisionControleMedical.Gravite(decision),
             Titre: decision == DecisionCm.Convocation
                 ? "Le contrôle médical convoque un assuré"
                 : $"Contrôle médical : {libelle.ToLowerInvariant()}",
             Detail: $"Facture {numFact} — {libelle}{(dateCm is { } d ? ", décision du " + Presentation.Formats.Jour(d) + "." : ".")}",
             SurvenueLe: maintenant,
-            Reference: numFact);
+            Argument: numFact);
     }
 
     /// <summary>Des factures sont parties au contrôle médical et n'en sont pas revenues.</summary>
@@ -170,7 +170,7 @@ public static class ReglesAlertes
 
         return new Alerte(
             Cle: $"cm-sans-reponse:{annee}-S{semaine:00}",
-            Genre: "cm-sans-reponse",
+            Type: "cm-sans-reponse",
             Gravite: "info",
             Titre: nombre == 1
                 ? "Une demande de contrôle médical sans réponse"
@@ -188,12 +188,12 @@ public static class ReglesAlertes
     public static Alerte BordereauPaye(string numBord, decimal montant, DateTimeOffset maintenant)
         => new(
             Cle: "bordereau-paye:" + numBord,
-            Genre: "bordereau-paye",
+            Type: "bordereau-paye",
             Gravite: "info",
             Titre: "Un bordereau a été payé",
             Detail: $"Bordereau {numBord} : la CNAS annonce un virement de {Dinars(montant)}.",
             SurvenueLe: maintenant,
-            Reference: numBord);
+            Argument: numBord);
 
     /// <summary>
     /// L'impayé d'un bordereau : à chaque palier qu'il franchit, une nouvelle
@@ -216,13 +216,13 @@ public static class ReglesAlertes
         // alert for the same batch. From 180 days on the alert is critical.
         return new Alerte(
             Cle: $"creance-agee:{numBord}:{palier}",
-            Genre: "creance-agee",
+            Type: "creance-agee",
             Gravite: palier >= 180 ? "critique" : "attention",
             Titre: $"Un bordereau impayé dépasse {palier} jours",
             Detail: $"Bordereau {numBord} : {Dinars(montant)} non payés selon la CNAS, "
                 + $"{Presentation.Accord.Nom(age, "jour", null)} après la dernière facture.",
             SurvenueLe: maintenant,
-            Reference: numBord);
+            Argument: numBord);
     }
 
     /// <summary>
@@ -239,7 +239,7 @@ public static class ReglesAlertes
         // not blank.
         return new Alerte(
             Cle: $"base-ouverte:{OuvertureBase.OuverteAuReseau}",
-            Genre: "base-ouverte",
+            Type: "base-ouverte",
             Gravite: "critique",
             Titre: "Votre base CHIFA est ouverte sans mot de passe",
             Detail: "Le fichier pg_hba.conf de CHIFA accepte les connexions de tout le "
@@ -278,7 +278,7 @@ public static class ReglesAlertes
             return new Alerte(
                 Cle: "annuaire-non-sauvegarde:jamais:"
                      + FormattableString.Invariant($"{aujourdhui:yyyy-MM}"),
-                Genre: "annuaire-non-sauvegarde",
+                Type: "annuaire-non-sauvegarde",
                 Gravite: "attention",
                 Titre: "Votre annuaire de téléphones n'est pas sauvegardé",
                 Detail: compte + " sur ce poste, et aucune sauvegarde. Rien ne les sauvegarde "
@@ -298,7 +298,7 @@ public static class ReglesAlertes
         // threshold changes it, while more numbers entered do not.
         return new Alerte(
             Cle: FormattableString.Invariant($"annuaire-non-sauvegarde:{palier}:{date:yyyyMMdd}"),
-            Genre: "annuaire-non-sauvegarde",
+            Type: "annuaire-non-sauvegarde",
             Gravite: palier >= 180 ? "critique" : "attention",
             Titre: $"Annuaire non sauvegardé depuis {palier} jours",
             Detail: $"{compte} sur ce poste. La dernière sauvegarde date du "
@@ -324,13 +324,13 @@ public static class ReglesAlertes
         // day gets a separate key.
         return new Alerte(
             Cle: FormattableString.Invariant($"rupture-non-transmise:{codeMedic}:{signaleLe:yyyyMMdd}"),
-            Genre: "rupture-non-transmise",
+            Type: "rupture-non-transmise",
             Gravite: "attention",
             Titre: "Une rupture signalée n'est pas partie à la CNAS",
             Detail: $"Le signalement du médicament {codeMedic}, saisi le {Presentation.Formats.Jour(signaleLe)}, "
                 + $"n'est toujours pas transmis après {Presentation.Accord.Nom(joursDepuis, "jour", null)}.",
             SurvenueLe: maintenant,
-            Reference: codeMedic);
+            Argument: codeMedic);
     }
 
     /// <summary>

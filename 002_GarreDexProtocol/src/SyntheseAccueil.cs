@@ -88,14 +88,14 @@ public static class SyntheseAccueil
             Titre: memeNiveau
                 ? "Le mois suit " + nomPrecedent
                 : "Le mois finira plus " + (enHausse ? "haut" : "bas") + " " + Que(nomPrecedent),
-            Texte: $"{Capitale(NomMois(aujourdhui))} a rapporté {Off.DinarsRonds(mois.Total)} en {Presentation.Accord.Nom(jourDuMois, "jour", null)}. "
+            Constat: $"{Capitale(NomMois(aujourdhui))} a rapporté {Off.DinarsRonds(mois.Total)} en {Presentation.Accord.Nom(jourDuMois, "jour", null)}. "
                 + $"Au même rythme, le mois finira autour de {Off.DinarsRonds(projection)}, "
                 + $"contre {Off.DinarsRonds(mois.TotalMoisPrecedent)} en {Off.MoisLong($"{precedent.Year:D4}-{precedent.Month:D2}")} — "
                 + (memeNiveau ? "soit le même niveau" : "soit " + Part(Math.Abs(ecart)) + " de " + (enHausse ? "plus" : "moins")) + ".",
-            Nuance: "C'est une projection sur le rythme des jours écoulés : elle se resserre à chaque journée facturée."
+            Recommandation: "C'est une projection sur le rythme des jours écoulés : elle se resserre à chaque journée facturée."
                 + (enHausse || memeNiveau ? string.Empty : " Avant d'y voir un creux commercial : un jour où le poste n'a pas facturé compte ici comme un jour vide."),
-            Accent: enHausse ? "M3Primary" : memeNiveau ? "M3OnSurfaceVariant" : "M3Avertissement",
-            Pour: "tendance");
+            CleCouleur: enHausse ? "M3Primary" : memeNiveau ? "M3OnSurfaceVariant" : "M3Avertissement",
+            CleIcone: "tendance");
     }
 
     /// <summary>Une journée comparée aux jours d'avant dans le mois.</summary>
@@ -139,12 +139,12 @@ public static class SyntheseAccueil
 
         return new Conclusion(
             Titre: enCreux ? "Journée creuse" : "Belle journée",
-            Texte: $"{Presentation.Accord.Nom(jour.NbFactures, "facture", null)} aujourd'hui, contre {Off.Nombre(habituel, 1)} en moyenne sur les {Presentation.Accord.Nom(autres, "jour", null)} d'avant.",
-            Nuance: enCreux
+            Constat: $"{Presentation.Accord.Nom(jour.NbFactures, "facture", null)} aujourd'hui, contre {Off.Nombre(habituel, 1)} en moyenne sur les {Presentation.Accord.Nom(autres, "jour", null)} d'avant.",
+            Recommandation: enCreux
                 ? "Avant d'y voir une baisse de fréquentation : vérifiez que le poste a bien facturé. Une ordonnance laissée en instance, non signée, ne compte pas ici."
                 : null,
-            Accent: enCreux ? "M3Avertissement" : "M3Primary",
-            Pour: "tendance");
+            CleCouleur: enCreux ? "M3Avertissement" : "M3Primary",
+            CleIcone: "tendance");
     }
 
     /// <summary>
@@ -167,13 +167,13 @@ public static class SyntheseAccueil
 
         return new Conclusion(
             Titre: "Ce mois a été facturé sur des tarifs périmés",
-            Texte: $"{Off.DinarsRonds(mois.Total)} facturés ce mois, alors que vos tarifs de "
+            Constat: $"{Off.DinarsRonds(mois.Total)} facturés ce mois, alors que vos tarifs de "
                 + $"référence datent de {detail}. Un tarif qui a baissé depuis se solde par un "
                 + "rejet au bordereau, des semaines plus tard, l'argent déjà avancé.",
-            Nuance: "La mise à jour se fait depuis CHIFA, au poste : c'est le geste qui coûte "
+            Recommandation: "La mise à jour se fait depuis CHIFA, au poste : c'est le geste qui coûte "
                 + "le moins cher de toute cette liste.",
-            Accent: "M3Error",
-            Pour: "mises-a-jour");
+            CleCouleur: "M3Error",
+            CleIcone: "mises-a-jour");
     }
 
     /// <summary>Le jour en cours sur le mois, tel que l'affiche la synthèse — <c>null</c> si ce n'est pas celui en cours.</summary>

@@ -72,7 +72,7 @@ public static class SyntheseAvisCm
             "Ce n'est pas un refus : la caisse attend le patient",
             qui + " par le contrôle médical. Tant qu'il ne s'est pas présenté, la caisse ne tranche rien sur cette ordonnance et sa part y reste à zéro — alors que les boîtes, elles, sont déjà sorties.",
             "C'est au patient de se déplacer, et il ne le sait pas toujours : prévenez-le. Sa fiche se retrouve par son numéro d'assuré dans Patients, avec son téléphone si l'officine le connaît.",
-            FondToken: "M3Avertissement", Icone: "appeler");
+            CleCouleur: "M3Avertissement", CleIcone: "appeler");
     }
 
     /// <summary>Le motif libre ne nomme pas le produit dont il parle.</summary>
@@ -104,7 +104,7 @@ public static class SyntheseAvisCm
                 "Le motif n'est pas un refus",
                 $"« {motif.Trim()} » nomme {nommee.Designation} : c'est le médicament "
                 + "sur lequel la caisse a été interrogée. Aucune ligne de cette ordonnance n'a été refusée.",
-                null, FondToken: "M3OnSurfaceVariant", Icone: "controle-medical");
+                null, CleCouleur: "M3OnSurfaceVariant", CleIcone: "controle-medical");
         }
 
         // One refused line is named on its own; several are listed comma-separated in list order.
@@ -116,7 +116,7 @@ public static class SyntheseAvisCm
             "Le motif ne désigne pas la ligne coupée",
             $"« {motif.Trim()} » nomme {nommee.Designation}, qui n'a pas été refusé. {qui}.",
             "Le motif est du texte libre, écrit par le contrôle médical : il dit le sujet de sa question, pas sa décision. Ce sont les quantités refusées qui font foi, et elles sont sur les lignes ci-dessous.",
-            FondToken: "M3Error", Icone: "controle-medical");
+            CleCouleur: "M3Error", CleIcone: "controle-medical");
     }
 
     /// <summary>La demande est sans avis depuis assez longtemps.</summary>
@@ -143,7 +143,7 @@ public static class SyntheseAvisCm
                 + (string.IsNullOrEmpty(entete.RefCm)
                     ? "Cet avis n'a pas de référence : citez le numéro de facture."
                     : "Sa référence est " + entete.RefCm + "."),
-            FondToken: "M3Avertissement", Icone: "attente");
+            CleCouleur: "M3Avertissement", CleIcone: "attente");
     }
 
     /// <summary>La ligne que le motif désigne, si le motif la désigne.</summary>

@@ -63,7 +63,7 @@ public static class SyntheseBeneficiaires
             "Le même nom, deux patients",
             quoi + " — " + assures + ". Ce ne sont pas deux fiches du même assuré : ce sont deux dossiers, deux droits, deux historiques.",
             "Le numéro d'assuré est ce qui les sépare. Sur une carte CHIFA en main, c'est lui qu'il faut comparer, pas le nom.",
-            FondToken: "M3Avertissement", Icone: "patients");
+            CleCouleur: "M3Avertissement", CleIcone: "patients");
     }
 
     /// <summary>Tous les noms portent le même numéro d'assuré : une famille.</summary>
@@ -103,7 +103,7 @@ public static class SyntheseBeneficiaires
             $"Une seule famille, {liste.Count} bénéficiaires",
             $"Le numéro {nss} couvre {Enumerer(liens)}. {dont}",
             "Un numéro d'assuré désigne la famille entière : c'est le rang qui désigne la personne, et son historique.",
-            FondToken: "M3OnSurfaceVariant", Icone: "patients");
+            CleCouleur: "M3OnSurfaceVariant", CleIcone: "patients");
     }
 
     /// <summary>L'assuré d'abord, puis ceux qui le suivent dans la carte.</summary>

@@ -77,7 +77,7 @@ public static class SyntheseBordereau
                 $"La n° {pire.NumFact}{dateFact} : {Presentation.Formats.Dinars(Manque(pire))} sur {Presentation.Formats.Dinars(pire.Attendu)} attendus. Tout le reste du bordereau a été "
                 + "payé.",
                 "Une seule ordonnance à reprendre : elle est dans la liste ci-dessous, avec la raison que la CNAS en donne.",
-                FondToken: "M3Avertissement", Icone: "ordonnances");
+                CleCouleur: "M3Avertissement", CleIcone: "ordonnances");
         }
 
         // At 50 or more, one line outweighs the rest combined: 600 of 1000 lands here. Shortfalls
@@ -89,7 +89,7 @@ public static class SyntheseBordereau
                 $"{ecartees.Count} ordonnances n'ont pas rapporté {Presentation.Formats.Dinars(manque)} en tout. À elle seule, la n° {pire.NumFact}{dateFact} "
                 + $"en fait {Part(part)} — {Presentation.Formats.Dinars(Manque(pire))}.",
                 "C'est celle-là qu'il faut reprendre en premier : elle pèse plus que toutes les autres réunies.",
-                FondToken: "M3Avertissement", Icone: "ordonnances");
+                CleCouleur: "M3Avertissement", CleIcone: "ordonnances");
         }
 
         return new Conclusion(
@@ -97,7 +97,7 @@ public static class SyntheseBordereau
             $"{ecartees.Count} ordonnances n'ont pas rapporté {Presentation.Formats.Dinars(manque)} "
             + $"en tout, et la plus lourde — la n° {pire.NumFact}{dateFact} — n'en fait que {Part(part)}.",
             "Aucune ne porte l'essentiel : il n'y a pas une ordonnance à reprendre mais une série. La liste ci-dessous dit ce qui manque sur chacune.",
-            FondToken: "M3Avertissement", Icone: "ordonnances");
+            CleCouleur: "M3Avertissement", CleIcone: "ordonnances");
     }
 
     /// <summary>La majoration qui manque sur les ordonnances écartées.</summary>
@@ -127,7 +127,7 @@ public static class SyntheseBordereau
                 ? "L'ordonnance écartée portait "
                 : $"Les {rejetees.Count} ordonnances écartées portaient ")
             + Presentation.Formats.Dinars(majoration) + " de majoration" + part + ". La majoration n'est pas le remboursement du produit : c'est ce que vous gagnez à l'avoir servi.",
-            null, FondToken: "M3Avertissement", Icone: "paiement");
+            null, CleCouleur: "M3Avertissement", CleIcone: "paiement");
     }
 
     private static string Part(decimal pourcent) => Presentation.Formats.Nombre(pourcent, 1) + " %";

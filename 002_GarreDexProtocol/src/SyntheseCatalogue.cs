@@ -62,7 +62,7 @@ public static class SyntheseCatalogue
             $"{quoi} : {premier.Key} — {codes}. CHIFA choisit le médicament par son "
                 + "LIBELLÉ et valide la première suggestion : la ligne peut partir sous l'autre code que celui qu'on croyait prendre.",
             "Le code CNAS est la seule identité fiable, et c'est lui qui part sur la facture. Au moindre doute sur une ligne, c'est le code qu'il faut relire, pas le nom.",
-            FondToken: "M3Avertissement", Icone: "concentration");
+            CleCouleur: "M3Avertissement", CleIcone: "concentration");
     }
 
     /// <summary>Des présentations de la liste n'ont pas de tarif de référence.</summary>
@@ -118,7 +118,7 @@ public static class SyntheseCatalogue
             "Des présentations qui ferment la majoration",
             quoi + Lesquelles(sans, liste.Count) + ". En servir une ferme l'enveloppe de majoration Type 2 de TOUTE l'ordonnance, pas seulement de sa ligne.",
             consequence,
-            FondToken: "M3Avertissement", Icone: "du");
+            CleCouleur: "M3Avertissement", CleIcone: "du");
     }
 
     /// <summary>Les noms, s'ils tiennent sur la conclusion ; sinon on y renvoie à l'affichage.</summary>
