@@ -71,10 +71,10 @@ public static class CheminsAgent
         // La racine n'est pas non plus un bac à sable : l'héritage des dossiers racine des
         // volumes accorde aux utilisateurs des droits d'écriture, donc un agent.json ou un
         // cache.db y serait à la merci du premier venu.
-        VerrouDossier.Poser(Racine, heritable: true);
+        VerrouDossier.Poser(Racine, lectureUtilisateurs: true);
         // The root is locked first and then secure, with the heritable flag set for the root and
         // cleared for secure.
-        VerrouDossier.Poser(Secure, heritable: false);
+        VerrouDossier.Poser(Secure, lectureUtilisateurs: false);
     }
 
     /// <summary>

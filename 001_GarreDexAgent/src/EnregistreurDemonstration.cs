@@ -61,7 +61,7 @@ public static class EnregistreurDemonstration
         // instance, so both registrations share one connection source.
         services.AddSingleton<IConnexionsChifa>(s => s.GetRequiredService<ConnexionChifa>());
         services.AddSingleton<LecteurChifa>();
-        services.AddSingleton<SecretChifaSuperPharm>();
+        services.AddSingleton<SecretChifaPortail>();
         services.AddSingleton<DecouverteChifa>();
         services.AddSingleton<MiroirListeNoire>();
         services.AddSingleton<ServiceCnas>();

@@ -26,7 +26,7 @@ public sealed partial class LecteurChifa
         var texte = (recherche ?? string.Empty).Trim();
         var plafond = Math.Max(1, maximum);
 
-        await using var connexion = await gg.OuvrirAsync(jeton).ConfigureAwait(false);
+        await using var connexion = await connexions.OuvrirAsync(jeton).ConfigureAwait(false);
         // The only text spliced into the SQL is one of two constant fragments; the search term
         // itself is bound as @motif, wrapped in % so it matches anywhere in the invoice or insured
         // number.
@@ -115,7 +115,7 @@ public sealed partial class LecteurChifa
         // that does not exist.
         if (string.IsNullOrWhiteSpace(numFact)) return null;
 
-        await using var connexion = await gg.OuvrirAsync(jeton).ConfigureAwait(false);
+        await using var connexion = await connexions.OuvrirAsync(jeton).ConfigureAwait(false);
         FactureChifa? entete = null;
         await using (var commande = new NpgsqlCommand(
             "select num_fact, date_fact, num_assure, rang_ad, num_bord,\n" +
@@ -173,7 +173,7 @@ public sealed partial class LecteurChifa
     public async Task<JournalCm> JournalControleMedicalAsync(DateOnly aujourdhui, int maximum,
         CancellationToken jeton)
     {
-        await using var connexion = await gg.OuvrirAsync(jeton).ConfigureAwait(false);
+        await using var connexion = await connexions.OuvrirAsync(jeton).ConfigureAwait(false);
 
         var avis = new List<AvisCmResume>();
         // The subquery totals, per invoice, the number of lines, how many have a rejected quantity
@@ -238,7 +238,7 @@ public sealed partial class LecteurChifa
         // Blank input and an unknown number both return null.
         if (string.IsNullOrWhiteSpace(numFact)) return null;
 
-        await using var connexion = await gg.OuvrirAsync(jeton).ConfigureAwait(false);
+        await using var connexion = await connexions.OuvrirAsync(jeton).ConfigureAwait(false);
 
         AvisCmResume? entete = null;
         // Same columns in the same order as the journal query, because LireResume reads both by
@@ -334,7 +334,7 @@ public sealed partial class LecteurChifa
     public async Task<(int Nombre, int? PlusAncienneJours)> DemandesCmSansReponseAsync(
         DateOnly aujourdhui, CancellationToken jeton)
     {
-        await using var connexion = await gg.OuvrirAsync(jeton).ConfigureAwait(false);
+        await using var connexion = await connexions.OuvrirAsync(jeton).ConfigureAwait(false);
         await using var commande = new NpgsqlCommand(
             "select count(*), min(date_fact) from facture_cm where decision_cm = 0", connexion);
         await using var lecteur = await commande.ExecuteReaderAsync(jeton).ConfigureAwait(false);
@@ -347,7 +347,7 @@ public sealed partial class LecteurChifa
 
     public async Task<int> DroitsQuiExpirentAsync(int fenetreJours, CancellationToken jeton)
     {
-        await using var connexion = await gg.OuvrirAsync(jeton).ConfigureAwait(false);
+        await using var connexion = await connexions.OuvrirAsync(jeton).ConfigureAwait(false);
         // Bornes comprises : un droit qui ferme le dernier jour de la fenêtre compte encore.
         await using var commande = new NpgsqlCommand(
             "select coalesce(sum(case when date_fin_droit >= @debut and date_fin_droit <= @fin\n" +
@@ -368,7 +368,7 @@ public sealed partial class LecteurChifa
     /// <summary>Les ruptures de stock en cours dont le signalement n'a pas encore été transmis.</summary>
     public async Task<IReadOnlyList<RuptureSignalee>> RupturesNonTransmisesAsync(CancellationToken jeton)
     {
-        await using var connexion = await gg.OuvrirAsync(jeton).ConfigureAwait(false);
+        await using var connexion = await connexions.OuvrirAsync(jeton).ConfigureAwait(false);
         // A shortage is listed while it has no end date and its reported flag is false or was
         // never set.
         await using var commande = new NpgsqlCommand(

@@ -1,7 +1,7 @@
 /*
  * Answers three kinds of read-only query against the CHIFA PostgreSQL tables: beneficiary search,
  * a patient file, and drug catalogue search and detail. Each public method opens its own
- * connection through gg.OuvrirAsync and passes it to private static helpers, which run one after
+ * connection through connexions.OuvrirAsync and passes it to private static helpers, which run one after
  * another on it. The helpers build records from columns read by position, so the order of columns
  * in every select must match the indexes read. The two searches ask for one row more than they
  * return and use that extra row to set the truncation flag.
@@ -29,7 +29,7 @@ public sealed partial class LecteurChifa
         var recherche = (texte ?? string.Empty).Trim();
         if (recherche.Length < 2)
             return new ResultatsRecherche(Array.Empty<BeneficiaireResume>(), Tronquee: false);
-        await using var connexion = await gg.OuvrirAsync(jeton).ConfigureAwait(false);
+        await using var connexion = await connexions.OuvrirAsync(jeton).ConfigureAwait(false);
         // The same text is tried as a prefix of the insured number and as a substring of the
         // uppercased surname or first name. Rows come back in name order, so the limit keeps the
         // first names alphabetically.
@@ -62,9 +62,9 @@ public sealed partial class LecteurChifa
                 // and a null date.
                 var (nbFactures, derniereVisite) = activite.GetValueOrDefault(cle);
                 return new BeneficiaireResume(
-                    Num: x.Num, Rang: x.Rang, Nom: x.Nom, Prenom: x.Prenom,
+                    NumAssure: x.Num, RangAd: x.Rang, Nom: x.Nom, Prenom: x.Prenom,
                     BeneficiaireChifa.Lien(x.Rang), NbFactures: nbFactures,
-                    DerniereVisite: DatesChifa.ReelleJour(derniereVisite));
+                    DerniereDelivrance: DatesChifa.ReelleJour(derniereVisite));
             })
             .OrderByDescending(b => b.NbFactures).ThenBy(b => b.Nom, StringComparer.CurrentCulture)
             .ToList();
@@ -108,7 +108,7 @@ public sealed partial class LecteurChifa
         // identity.
         var nss = numAssure.Trim();
         var rang = rangAd.Trim();
-        await using var connexion = await gg.OuvrirAsync(jeton).ConfigureAwait(false);
+        await using var connexion = await connexions.OuvrirAsync(jeton).ConfigureAwait(false);
         // Identite : nom et prenom, vides si le beneficiaire est inconnu du poste.
         var nom = string.Empty; var prenom = string.Empty;
         await using (var commande = new NpgsqlCommand(
@@ -129,9 +129,9 @@ public sealed partial class LecteurChifa
         // lines, capped by MaxLignesHistorique, are counted.
         var nbFactures = historique.Select(l => l.NumFact).Distinct(StringComparer.Ordinal).Count();
         var identite = new BeneficiaireResume(
-            Num: nss, Rang: rang, Nom: nom, Prenom: prenom,
+            NumAssure: nss, RangAd: rang, Nom: nom, Prenom: prenom,
             BeneficiaireChifa.Lien(rang),
-            NbFactures: nbFactures, DerniereVisite: historique.FirstOrDefault()?.Date);
+            NbFactures: nbFactures, DerniereDelivrance: historique.FirstOrDefault()?.Date);
         // A null droits means no acl row was found for this number and rank.
         string? avertissement = droits is null ? "Aucune attestation n'est enregistrée pour ce bénéficiaire sur ce poste." : null;
         return new FichePatient(identite, droits, historique, avertissement, null);
@@ -243,7 +243,7 @@ public sealed partial class LecteurChifa
         // opening a connection.
         if (CatalogueChifa.Normaliser(texte).Length < 3)
             return new ResultatsCatalogue(Array.Empty<MedicamentResume>(), Tronquee: false, ParJoker: false);
-        await using var connexion = await gg.OuvrirAsync(jeton).ConfigureAwait(false);
+        await using var connexion = await connexions.OuvrirAsync(jeton).ConfigureAwait(false);
         var liste = await ChercherAvecMotifAsync(connexion, CatalogueChifa.MotifExact(texte), jeton).ConfigureAwait(false);
         var parJoker = false;
         // The wildcard pattern is tried only when the exact pattern found nothing and JokerUtile
@@ -284,7 +284,7 @@ public sealed partial class LecteurChifa
     {
         // An unknown registration number returns null after the first query, and no neighbour
         // queries are run.
-        await using var connexion = await gg.OuvrirAsync(jeton).ConfigureAwait(false);
+        await using var connexion = await connexions.OuvrirAsync(jeton).ConfigureAwait(false);
         MedicamentResume medicament;
         await using (var commande = new NpgsqlCommand(
             @"select m.num_enr, m.nom_com, m.dosage, m.unite, m.conditionnement, fo.libelle_court,

@@ -26,7 +26,7 @@ public sealed partial class LecteurChifa
         // The connection is disposed only when the block ends, so the MesuresAsync call in the
         // return statement must stay inside it; Npgsql also allows a single open reader per
         // connection, which is why each reader is closed before the next command.
-        var connexion = await gg.OuvrirAsync(jeton).ConfigureAwait(false);
+        var connexion = await connexions.OuvrirAsync(jeton).ConfigureAwait(false);
         await using (connexion)
         {
             var medicaments = new List<LigneActivite>();

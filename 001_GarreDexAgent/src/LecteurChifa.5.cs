@@ -1,6 +1,6 @@
 /*
  * Reads a PostgreSQL claims database through parameterised, read-only queries, and each public
- * method opens and disposes its own connection from gg.OuvrirAsync. OrigineAsync counts the
+ * method opens and disposes its own connection from connexions.OuvrirAsync. OrigineAsync counts the
  * qualifying invoices and then sums them per prescriber, merging in memory the names that
  * normalise to the same key. RenouvellementsAsync keeps the latest long-treatment line per
  * beneficiary and product and classes its end date. It then groups these lines by patient into an
@@ -36,7 +36,7 @@ public sealed partial class LecteurChifa
         // Both commands run on this one connection, so each reader is closed by its own using
         // block before the next command starts, because Npgsql cannot run a second command while a
         // reader is open.
-        await using var connexion = await gg.OuvrirAsync(jeton).ConfigureAwait(false);
+        await using var connexion = await connexions.OuvrirAsync(jeton).ConfigureAwait(false);
 
         var ordonnancesTotal = 0;
         DateOnly? depuis = null;
@@ -156,7 +156,7 @@ public sealed partial class LecteurChifa
             where date(x.date_fact) + x.duree_trait::int between @debut and @fin
             """;
 
-        await using var connexion = await gg.OuvrirAsync(jeton).ConfigureAwait(false);
+        await using var connexion = await connexions.OuvrirAsync(jeton).ConfigureAwait(false);
         await using var commande = new NpgsqlCommand(sql, connexion);
         commande.Parameters.AddWithValue("chronique", chronique);
         commande.Parameters.AddWithValue("debut", debut);
@@ -179,7 +179,7 @@ public sealed partial class LecteurChifa
 
             // Lines that Classer marks Absent take no part in the result.
             var etat = Renouvellements.Classer(date, jours, aujourdhui);
-            if (etat == EtatRenouvellement.Absent)
+            if (etat == EtatRenouvellement.Aucun)
             {
                 continue;
             }
@@ -258,7 +258,7 @@ public sealed partial class LecteurChifa
     /// <summary>Code du professionnel de santé enregistré dans les paramètres.</summary>
     public async Task<string?> CodePsAsync(CancellationToken jeton)
     {
-        await using var connexion = await gg.OuvrirAsync(jeton).ConfigureAwait(false);
+        await using var connexion = await connexions.OuvrirAsync(jeton).ConfigureAwait(false);
         // limit 1 with no order by returns whichever row PostgreSQL yields first. The as string
         // cast gives null when there is no row or the value is not a string.
         await using var commande = new NpgsqlCommand("select code_ps from parametre limit 1", connexion);

@@ -1,6 +1,6 @@
 /*
  * Reads a snapshot of the workstation's CHIFA data from PostgreSQL. LireAsync opens a connection
- * from fabrique and fetches the server version. It then reads the first row of parametre and turns
+ * from connexions and fetches the server version. It then reads the first row of parametre and turns
  * its six list dates into one freshness entry per FraicheurListes descriptor, measured against the
  * given day. An empty table, or a database, command or timeout failure, yields an Indisponible
  * result instead of an exception.
@@ -17,7 +17,7 @@ public sealed partial class LecteurChifa
     {
         try
         {
-            await using var connexion = await fabrique.OuvrirAsync(jeton).ConfigureAwait(false);
+            await using var connexion = await connexions.OuvrirAsync(jeton).ConfigureAwait(false);
             string? version = null;
             // The version query runs and is disposed in its own block, so it finishes before the
             // main reader opens, because Npgsql allows one open reader per connection.

@@ -30,7 +30,7 @@ public sealed partial class LecteurChifa
             return null;
         // The trimmed value is the one bound in every query below.
         var code = numEnr.Trim();
-        await using var connexion = await gg.OuvrirAsync(jeton).ConfigureAwait(false);
+        await using var connexion = await connexions.OuvrirAsync(jeton).ConfigureAwait(false);
 
         MedicamentResume resume;
         string nomCom, dosage, condition, formeLib, labo, observation, codeDci, codeForme;

@@ -283,7 +283,7 @@ public sealed class MiroirListeNoire
         var chrono = System.Diagnostics.Stopwatch.StartNew();
 
         // En flux : les numéros sont lus et recopiés par lots, sans être tous chargés en mémoire.
-        var copies = cache.RemplacerListeNoire(Parcourir(jeton), lotDe: 50000);
+        var copies = cache.RemplacerListeNoire(Parcourir(jeton), taillePaquet: 50000);
 
         chrono.Stop();
 

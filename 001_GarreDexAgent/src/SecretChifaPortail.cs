@@ -132,7 +132,7 @@ public sealed class SecretChifaPortail
                         Email: email.Trim(),
                         MotDePasse: motDePasse,
                         OfficineId: officineId,
-                        NomMachine: Environment.MachineName,
+                        NomPoste: Environment.MachineName,
                         VersionAgent: MiseAJourAgent.Afficher(MiseAJourAgent.VersionCourante)),
                     Json, jeton)
                 .ConfigureAwait(false);

@@ -17,5 +17,5 @@ namespace GarreDex.Protocol
     }
 
     /// <summary>Verdict retenu par l'analyse (D.1, C.1) .</summary>
-    public sealed record VerdictPgHba(OuvertureBase Ouverture, string Ligne);
+    public sealed record VerdictPgHba(OuvertureBase Ouverture, string Ligne = "");
 }
