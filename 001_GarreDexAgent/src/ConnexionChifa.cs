@@ -67,7 +67,7 @@ public sealed class ConnexionChifa : IConnexionsChifa
 
     private string? MotDePasse()
     {
-        if (File.Exists(CheminsAgent.SecretChifa) && MagasinSecret.LireTexte(CheminsAgent.SecretChifa) is { Length: > 0 } saisi)
+        if (MagasinSecret.LireTexte(CheminsAgent.SecretChifa) is { Length: > 0 } saisi)
             return saisi;
         return _portail.MotDePasse();
     }
