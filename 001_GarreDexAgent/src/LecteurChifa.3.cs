@@ -123,7 +123,7 @@ public sealed partial class LecteurChifa
         // The history and the rights share one open connection, so they are awaited in turn. A
         // single NpgsqlConnection cannot run two commands at the same time.
         var historique = await HistoriqueAsync(connexion, nss, rang, aujourdhui, jeton).ConfigureAwait(false);
-        var droits = await DroitsAsync(connexion, nss, rang, aujourdhui, jeton).ConfigureAwait(false);
+        var droits = await LireDroitsAsync(connexion, nss, rang, jeton, aujourdhui).ConfigureAwait(false);
         // History has one line per invoice detail, so distinct invoice numbers give the invoice
         // count. For example, three lines spread over invoices A and B give 2. Only the loaded
         // lines, capped by MaxLignesHistorique, are counted.
@@ -165,56 +165,19 @@ public sealed partial class LecteurChifa
             lignes.Add(new LigneHistorique(
                 NumFact: Texte(lecteur, 0) ?? "?",
                 Date: date,
-                Medicament: nom.Length > 0 ? nom : "Médicament inconnu du catalogue",
-                NumEnr: Texte(lecteur, 2),
+                Designation: nom.Length > 0 ? nom : "Médicament inconnu du catalogue",
+                CodeCnas: Texte(lecteur, 2),
                 Qte: lecteur.IsDBNull(3) ? 0m : lecteur.GetDecimal(3),
-                Jours: jours,
+                DureeJours: jours,
                 Posologie: MedicamentChifa.Recomposer(Texte(lecteur, 5)),
-                Etat: couverture.Etat.ToString(),
-                EtatLibelle: couverture.Connue ? couverture.Libelle : null,
-                EtatExplication: couverture.Connue ? couverture.Explication : null,
-                Insuline: InsulineCnas.EstInsuline(nomDci)));
+                CouvertureEtat: couverture.Etat.ToString(),
+                CouvertureLibelle: couverture.Connue ? couverture.Libelle : null,
+                CouvertureExplication: couverture.Connue ? couverture.Explication : null,
+                EstInsuline: InsulineCnas.EstInsuline(nomDci)));
         }
         return lignes;
     }
 
-    /// <summary>
-    /// Les droits d'un beneficiaire a l'instant : ACL la plus recente,
-    /// date de validite, qualite de prise en charge, etat. La fiche montre ce que le poste
-    /// connait, pour que l'officine decide.
-    /// </summary>
-    static async Task<DroitsBeneficiaire?> DroitsAsync(NpgsqlConnection connexion, string nss, string rang,
-        DateOnly aujourdhui, CancellationToken jeton)
-    {
-        // Only the ACL with the highest num_fact is read, and it is taken as the current one.
-        await using var commande = new NpgsqlCommand(
-            "select num_fact, num_acl, date_acl from acl where num_assure = @n and rang_ad = @r order by num_fact desc limit 1", connexion);
-        commande.Parameters.AddWithValue("n", nss);
-        commande.Parameters.AddWithValue("r", rang);
-        await using var lecteur = await commande.ExecuteReaderAsync(jeton).ConfigureAwait(false);
-        if (!await lecteur.ReadAsync(jeton).ConfigureAwait(false)) return null;
-        var numAcl = Texte(lecteur, 1) ?? "?";
-        var dateAcl = DatesChifa.ReelleJour(Nullable_(lecteur, 2));
-        // The validity can be null, so each field derived from it below falls back to null or to
-        // false.
-        var validite = CnasChifa.ValiditeAcl(dateAcl);
-        var donnees = new DroitsAclEntrants(NumAcl: numAcl, DateAcl: dateAcl, ValiditeJusqua: validite?.FinValidite, Prescripteur: null);
-        // The coverage value computed here is used only to work out etat. The returned
-        // PriseEnCharge field is left null.
-        var prise = CnasChifa.PriseEnCharge(donnees);
-        var etat = CnasChifa.EtatDroits(validite, prise, aujourdhui);
-        var cla = CnasChifa.Classification(donnees);
-        return new DroitsBeneficiaire(
-            NumAcl: numAcl, DateAcl: dateAcl,
-            ValiditeJusqua: validite?.FinValidite,
-            JoursRestants: validite?.JoursRestants,
-            AclValide: validite?.Valide == true,
-            StatutDroits: validite?.Statut,
-            Classification: cla is null ? null : new ClassificationBeneficiaire(cla.Nom, cla.Part),
-            PriseEnCharge: null,
-            Etat: etat,
-            Prescripteur: null);
-    }
     /// <summary>
     /// Reads columns by position: 0 number, 1 to 5 the name parts, 6 DCI, 7 tariff, 8 rate, 9
     /// reimbursable flag, 10 and 11 passed on as text. Every select that feeds it must keep this
@@ -310,15 +273,15 @@ m.nom_dci, m.tarif_ref, m.taux, m.remboursable, m.tableau, m.generic
                 : new List<MedicamentResume>();
 
         // Aussi le reste de la gamme (autre forme ou dosage).
-        List<MedicamentResume> meme_nom = medicament.Nom.Length > 0
+        List<MedicamentResume> meme_nom = medicament.Designation.Length > 0
             ? await VoisinsAsync(connexion, "where m.nom_com = @nom and m.num_enr <> @num", jeton, cmd =>
             {
-                cmd.Parameters.AddWithValue("nom", medicament.Nom);
+                cmd.Parameters.AddWithValue("nom", medicament.Designation);
                 cmd.Parameters.AddWithValue("num", numEnr);
             }).ConfigureAwait(false)
             : new List<MedicamentResume>();
 
-        return new FicheMedicament(medicament, alternatives, meme_nom);
+        return new FicheMedicament(medicament, null, null, null, null, false, 0, null, meme_nom, alternatives, null);
     }
 
     /// <summary>

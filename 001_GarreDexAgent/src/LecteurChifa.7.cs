@@ -1,5 +1,5 @@
 /*
- * Reads a snapshot of the workstation's CHIFA data from PostgreSQL. LireAsync opens a connection
+ * Reads a snapshot of the workstation's CHIFA data from PostgreSQL. EtatPosteAsync opens a connection
  * from connexions and fetches the server version. It then reads the first row of parametre and turns
  * its six list dates into one freshness entry per FraicheurListes descriptor, measured against the
  * given day. An empty table, or a database, command or timeout failure, yields an Indisponible
@@ -13,7 +13,7 @@ namespace GarreDex.Agent;
 
 public sealed partial class LecteurChifa
 {
-    public async Task<EtatPoste> LireAsync(DateOnly aujourdhui, CancellationToken jeton)
+    public async Task<EtatPoste> EtatPosteAsync(DateOnly aujourdhui, CancellationToken jeton)
     {
         try
         {
@@ -65,4 +65,8 @@ public sealed partial class LecteurChifa
             return Indisponible(DiagnosticLisible(exception), aujourdhui);
         }
     }
+
+    private static FraicheurListe FraicheurDe(FraicheurListes.Descripteur descripteur,
+        IReadOnlyDictionary<string, DateTime?> dates, DateOnly aujourdhui) =>
+        FraicheurListes.Evaluer(descripteur, DatesChifa.ReelleJour(dates.GetValueOrDefault(descripteur.Colonne)), aujourdhui);
 }

@@ -208,7 +208,7 @@ public sealed class TraiteurRequetes
         // Blank input fails before any read. A null sheet means the code is absent from the
         // catalogue.
         if (string.IsNullOrWhiteSpace(numEnr)) return Reponse.Echec("Code CNAS manquant.");
-        var fiche = await _lecteur.FicheMedicamentAsync(numEnr, jeton).ConfigureAwait(false);
+        var fiche = await _lecteur.LireMedicamentAsync(numEnr, jeton).ConfigureAwait(false);
         return fiche is null
             ? Reponse.Echec("Ce code CNAS n'existe pas dans le catalogue du poste.")
             : Reponse.Succes(fiche);
