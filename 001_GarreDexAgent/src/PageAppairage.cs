@@ -40,14 +40,14 @@ public static class PageAppairage
             // s'il n'y en a pas.
             var contenu = PageAppairageRendu.Rendre(
                 session.Code, session.Expire, appairage.OfficineId,
-                connexionAcceptee: !connexion.MotDePasseRefuse,
+                baseAccessible: !connexion.MotDePasseRefuse,
                 relaisEnLigne: relais.EnLigne,
                 appareils: cache.Appareils().Select(a => new AppareilAffiche(
                     a.AppareilId, a.Nom, a.AppaireLe, a.DernierContact, a.Compte)).ToList(),
-                compte: annuaire.Compte(),
+                numerosConnus: annuaire.Compte(),
                 messageAnnuaire: MessageAnnuaire(m),
                 derniereSauvegarde: annuaire.DerniereSauvegarde(),
-                portail: new CompteAffiche(portail.CompteRelie, portail.VersionConnue, m == "compte" ? portail.DernierMessage : null));
+                compte: new CompteAffiche(portail.CompteRelie, portail.VersionConnue, m == "compte" ? portail.DernierMessage : null));
 
             return Results.Content(contenu, "text/html; charset=utf-8");
         });

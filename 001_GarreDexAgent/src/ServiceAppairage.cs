@@ -55,4 +55,25 @@ public sealed class ServiceAppairage
             _session = session;
         return session;
     }
+
+    /// <summary>
+    /// Ouvre la preuve d'une demande avec la clé de session (clé de l'agent, clé du téléphone,
+    /// secret de la session en cours) et la compare à ce que l'agent sait de lui-même. Rend la
+    /// clé de session, ou null si la preuve ne tient pas.
+    /// </summary>
+    public byte[]? VerifierPreuve(DemandeAppairage demande)
+    {
+        if (SessionEnCours() is not { } session || demande.OfficineId != OfficineId) return null;
+        if (Appairage.ImporterClePublique(demande.ClePubliqueTelephone) is not { } cleTelephone) return null;
+        var cle = Appairage.DeriverCleSession(Cle, cleTelephone, session.Secret, OfficineId);
+        if (demande.Preuve.AppareilId != demande.AppareilId || CoffreEnveloppe.Ouvrir(cle, demande.Preuve) is not { } clair)
+            return null;
+        try
+        {
+            var preuve = System.Text.Json.JsonSerializer.Deserialize<PreuveAppairage>(clair, ProtocoleJson.Options);
+            return preuve?.OfficineId == OfficineId
+                && preuve.Hash == PreuveAppairage.Empreinte(Appairage.ExporterClePublique(Cle)) ? cle : null;
+        }
+        catch (System.Text.Json.JsonException) { return null; }
+    }
 }

@@ -62,4 +62,16 @@ namespace GarreDex.Protocol
     public sealed record JournalPaiementCnas(bool Publie, IReadOnlyList<LigneJournalCnas> DetailJournal, DateOnly? DatePaiement);
 
     public sealed record LigneJournalCnas(string? NumFact, decimal Encaisse);
+
+    /// <summary>
+    /// La preuve scellée d'une DemandeAppairage : l'officine visée et l'empreinte SHA-256 de la clé
+    /// publique de l'agent que le téléphone a lue.
+    /// </summary>
+    public sealed record PreuveAppairage(
+        [property: System.Text.Json.Serialization.JsonPropertyName("officine_id")] string OfficineId,
+        [property: System.Text.Json.Serialization.JsonPropertyName("hash")] string Hash)
+    {
+        public static string Empreinte(string clePublique) =>
+            Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(clePublique)));
+    }
 }
