@@ -53,23 +53,7 @@ public static class EnregistreurDemonstration
         // Logging is limited to warnings, one line each, so routine information messages from the
         // services stay off the console during the run.
         services.AddLogging(l => l.SetMinimumLevel(LogLevel.Warning).AddSimpleConsole(o => o.SingleLine = true));
-        services.AddSingleton(reglages);
-        services.AddSingleton<CacheAgent>();
-        services.AddSingleton<AnnuaireTelephones>();
-        services.AddSingleton<ConnexionChifa>();
-        // IConnexionsChifa resolves to the same ConnexionChifa singleton, not to a second
-        // instance, so both registrations share one connection source.
-        services.AddSingleton<IConnexionsChifa>(s => s.GetRequiredService<ConnexionChifa>());
-        services.AddSingleton<LecteurChifa>();
-        services.AddSingleton<SecretChifaPortail>();
-        services.AddSingleton<DecouverteChifa>();
-        services.AddSingleton<MiroirListeNoire>();
-        services.AddSingleton<ServiceCnas>();
-        services.AddSingleton<ServiceCreances>();
-        services.AddSingleton<ServiceAppairage>();
-        services.AddSingleton<TraiteurRequetes>();
-        services.AddSingleton<ExpediteurPush>();
-        services.AddSingleton<VeilleurAlertes>();
+        Program.AjouterServices(services, reglages);
         // await using disposes the provider and its singletons when the method leaves, on the
         // early returns below as well as at the end.
         await using var fournisseur = services.BuildServiceProvider();

@@ -37,10 +37,27 @@ public static class Program
         builder.Logging.AddProvider(new JournalFichierProvider(CheminsAgent.Journal));
         builder.WebHost.ConfigureKestrel(k => k.ListenLocalhost(reglages.PortAppairage));
         var services = builder.Services;
+        AjouterServices(services, reglages);
+        services.AddSingleton<ClientRelais>();
+        services.AddHostedService(s => s.GetRequiredService<ClientRelais>());
+        services.AddHostedService(s => s.GetRequiredService<VeilleurAlertes>());
+        services.AddHostedService<VeilleurPoste>();
+        services.AddHostedService<VeilleurSecretChifa>();
+        services.AddHostedService<VeilleurMiseAJour>();
+        var app = builder.Build();
+        PageAppairage.Brancher(app);
+        return app;
+    }
+
+    /// <summary>Les services de l'agent, communs à l'hôte et à l'enregistrement de démonstration.</summary>
+    public static void AjouterServices(IServiceCollection services, ReglagesAgent reglages)
+    {
         services.AddSingleton(reglages);
         services.AddSingleton<CacheAgent>();
         services.AddSingleton<AnnuaireTelephones>();
         services.AddSingleton<ConnexionChifa>();
+        // IConnexionsChifa resolves to the same ConnexionChifa singleton, not to a second
+        // instance, so both registrations share one connection source.
         services.AddSingleton<IConnexionsChifa>(s => s.GetRequiredService<ConnexionChifa>());
         services.AddSingleton<LecteurChifa>();
         services.AddSingleton<SecretChifaPortail>();
@@ -51,14 +68,6 @@ public static class Program
         services.AddSingleton<ServiceAppairage>();
         services.AddSingleton<TraiteurRequetes>();
         services.AddSingleton<ExpediteurPush>();
-        services.AddSingleton<ClientRelais>();
-        services.AddHostedService(s => s.GetRequiredService<ClientRelais>());
-        services.AddHostedService<VeilleurAlertes>();
-        services.AddHostedService<VeilleurPoste>();
-        services.AddHostedService<VeilleurSecretChifa>();
-        services.AddHostedService<VeilleurMiseAJour>();
-        var app = builder.Build();
-        PageAppairage.Brancher(app);
-        return app;
+        services.AddSingleton<VeilleurAlertes>();
     }
 }
