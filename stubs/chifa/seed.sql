@@ -33,7 +33,8 @@ insert into medic_demuni values ('05E001');
 
 insert into bordereau values
     ('B0001', 'C', null, current_date - 200, '16000'), ('B0002', 'C', null, current_date - 100, '80900'),
-    ('B0003', 'C', 41250.00, current_date - 40, '16000'), ('B0004', 'O', null, null, '16000');
+    ('B0003', 'C', 41250.00, current_date - 40, '16000'), ('B0004', 'O', null, null, '16000'),
+    ('B0005', 'C', 979000.00, current_date - 500, '16000');
 
 -- Sixty invoices, one every four days back from yesterday, then three of today.
 insert into facture
@@ -50,6 +51,11 @@ insert into facture values
     ('F10001', current_date + interval '9 hours', '900000000011', '00', null, 1250.00, 310.00, 0, 50, '02', 'S', 'Dr KHELIL'),
     ('F10002', current_date + interval '10 hours', '900000000022', '00', null, 640.00, 160.00, 50, 50, '01', 'S', 'Dr BOUZID'),
     ('F10003', current_date + interval '11 hours', '900000000033', '00', null, 380.00, 95.00, 0, 50, '03', 'S', 'Dr AMRANI');
+-- A paid bordereau of eleven hundred invoices: its detail outweighs a relay message.
+insert into facture
+select 'F3' || lpad(g::text, 4, '0'), current_date - 520 + interval '9 hours', '900000000044', '00', 'B0005',
+       890.00, 0, 0, 50, '01', 'S', 'Dr BOUZID'
+  from generate_series(1, 1100) g;
 
 -- One to three lines per invoice; the cardiology and diabetes lines last ninety days.
 insert into detail_fact

@@ -13,9 +13,9 @@ internal static class Poste
 {
     public static readonly string Dossier = Directory.CreateTempSubdirectory("garredex-").FullName;
 
-    public static ServiceProvider Services()
+    public static ServiceProvider Services(string? dossier = null)
     {
-        CheminsAgent.DossierDeTest = Dossier;
+        CheminsAgent.DossierDeTest = dossier ?? Dossier;
         var services = new ServiceCollection();
         services.AddLogging();
         Program.AjouterServices(services, ReglagesAgent.Charger());
