@@ -60,7 +60,13 @@ public static class Program
         // instance, so both registrations share one connection source.
         services.AddSingleton<IConnexionsChifa>(s => s.GetRequiredService<ConnexionChifa>());
         services.AddSingleton<LecteurChifa>();
-        services.AddSingleton<SecretChifaPortail>();
+        services.AddSingleton(s =>
+        {
+            var portail = ActivatorUtilities.CreateInstance<SecretChifaPortail>(s);
+            if (reglages.UrlPortail is { Length: > 0 } url) portail.UrlPortail = url;
+            if (reglages.ClePubliquePortail is { Length: > 0 } cle) portail.ClePubliquePortail = cle;
+            return portail;
+        });
         services.AddSingleton<DecouverteChifa>();
         services.AddSingleton<MiroirListeNoire>();
         services.AddSingleton<ServiceCnas>();

@@ -32,6 +32,13 @@ public sealed class ReglagesAgent
 
     public bool MiseAJourAutomatique { get; set; } = true;
 
+    /// <summary>Le portail des comptes et sa clé publique (XML RSA) ; vides, ceux de SecretChifaPortail.</summary>
+    public string? UrlPortail { get; set; }
+    public string? ClePubliquePortail { get; set; }
+
+    /// <summary>Le service web de la CNAS ; vide, ServiceCnas.UrlParDefaut.</summary>
+    public string? UrlCnas { get; set; }
+
     // Refuser un relais que nous ne soutenons pas : voir RelaisDeConfiance.
     private ReglagesAgent JugerRelais()
     {

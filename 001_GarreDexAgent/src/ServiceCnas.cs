@@ -27,7 +27,7 @@ namespace GarreDex.Agent;
 /// jeton = |F2|
 /// </code>
 /// </summary>
-public sealed class ServiceCnas(ILogger<ServiceCnas> journal)
+public sealed class ServiceCnas(ILogger<ServiceCnas> journal, ReglagesAgent reglages)
 {
     private readonly ILogger<ServiceCnas> jl = journal;
 
@@ -37,7 +37,7 @@ public sealed class ServiceCnas(ILogger<ServiceCnas> journal)
     /// Path segments are appended after a '/', so any trailing slash is removed first to avoid a
     /// double slash.
     /// </summary>
-    private readonly string _url = UrlParDefaut.TrimEnd('/');
+    private readonly string _url = (reglages.UrlCnas is { Length: > 0 } url ? url : UrlParDefaut).TrimEnd('/');
 
     /// <summary>« L'état d'un bordereau ». Le réseau et les erreurs sont renvoyés sous
     /// forme de <see cref="Resultat{T}"/> vide+message.</summary>

@@ -1,4 +1,5 @@
 using GarreDex.Agent;
+using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -22,5 +23,19 @@ internal static class Poste
         var fournisseur = services.BuildServiceProvider();
         fournisseur.GetRequiredService<ConnexionChifa>().DefinirMotDePasse("chifa-demo");
         return fournisseur;
+    }
+
+    /// <summary>L'agent tel que Program le lance, sur un dossier neuf réglé par <paramref name="regler"/>.</summary>
+    public static async Task<WebApplication> HoteAsync(Action<ReglagesAgent> regler, bool motDePasse = true)
+    {
+        var dossier = Directory.CreateTempSubdirectory("garredex-hote-").FullName;
+        if (motDePasse) await Services(dossier).DisposeAsync();
+        CheminsAgent.DossierDeTest = dossier;
+        var reglages = ReglagesAgent.Charger();
+        regler(reglages);
+        reglages.Enregistrer();
+        var agent = Program.Construire([]);
+        await agent.StartAsync();
+        return agent;
     }
 }

@@ -14,16 +14,10 @@ public class RelaisTests
         await using var relais = GarreDex.Relais.Program.Construire("http://127.0.0.1:0");
         await relais.StartAsync();
         var url = relais.Urls.First();
-        var dossier = Directory.CreateTempSubdirectory("garredex-relais-").FullName;
-        await (Poste.Services(dossier)).DisposeAsync();
-        var reglages = ReglagesAgent.Charger();
-        (reglages.RelaisUrl, reglages.PortAppairage) = (url, 18099);
-        reglages.Enregistrer();
-        await using var agent = Agent.Program.Construire([]);
-        await agent.StartAsync();
+        await using var agent = await Poste.HoteAsync(r => (r.RelaisUrl, r.PortAppairage) = (url, 18099));
         for (var i = 0; i < 100 && !agent.Services.GetRequiredService<ClientRelais>().EnLigne; i++) await Task.Delay(100);
 
-        Telephone.Fichier = Path.Combine(dossier, "telephone.json");
+        Telephone.Fichier = Path.Combine(CheminsAgent.Racine, "telephone.json");
         var sortie = new StringWriter();
         var session = agent.Services.GetRequiredService<ServiceAppairage>().OuvrirSession();
         Assert.Equal(0, await Telephone.ApparierAsync(url, session.Qr, "pharmacien@exemple.dz", sortie));
