@@ -26,6 +26,19 @@ public class PosteChifaTests
     }
 
     [Fact]
+    public async Task Enregistrer_demo_s_arrete_sans_dossier_ou_sur_une_base_sans_schema()
+    {
+        CheminsAgent.DossierDeTest = null;
+        Assert.Equal(1, await Program.Main(["--enregistrer-demo=demo.json"]));
+        var dossier = Directory.CreateTempSubdirectory("garredex-schema-").FullName;
+        await (Poste.Services(dossier)).DisposeAsync();
+        var reglages = ReglagesAgent.Charger();
+        reglages.ChifaBase = "postgres";
+        reglages.Enregistrer();
+        Assert.Equal(2, await Program.Main([$"--dossier={dossier}", $"--enregistrer-demo={dossier}/demo.json"]));
+    }
+
+    [Fact]
     public async Task Liste_noire_repond_du_miroir_recopie_de_la_base()
     {
         await using var services = Poste.Services();
