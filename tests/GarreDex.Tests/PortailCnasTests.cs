@@ -8,10 +8,11 @@ namespace GarreDex.Tests;
 public class PortailCnasTests
 {
     private static readonly HttpClient Http = new();
+    private static readonly HttpClient SansRedirection = new(new HttpClientHandler { AllowAutoRedirect = false });
 
     private static async Task<string> PosterAsync(string url, HttpContent contenu)
     {
-        using var reponse = await new HttpClient(new HttpClientHandler { AllowAutoRedirect = false }).PostAsync(url, contenu);
+        using var reponse = await SansRedirection.PostAsync(url, contenu);
         return reponse.Headers.Location?.ToString() ?? ((int)reponse.StatusCode).ToString();
     }
 
