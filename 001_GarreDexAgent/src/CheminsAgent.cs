@@ -72,8 +72,8 @@ public static class CheminsAgent
         // volumes accorde aux utilisateurs des droits d'écriture, donc un agent.json ou un
         // cache.db y serait à la merci du premier venu.
         VerrouDossier.Poser(Racine, lectureUtilisateurs: true);
-        // The root is locked first and then secure, with the heritable flag set for the root and
-        // cleared for secure.
+        // The root is locked first and then secure, with users' read access granted on the root
+        // and withheld on secure.
         VerrouDossier.Poser(Secure, lectureUtilisateurs: false);
     }
 

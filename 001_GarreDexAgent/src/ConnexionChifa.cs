@@ -1,7 +1,7 @@
 /*
  * Opens the CHIFA database with the settings and the password: the one set on the page (kept
- * sealed under secure/), else the portal's copy. An authentication refusal is remembered until a
- * new password comes, and wakes the portal sync.
+ * sealed under secure/, dropped when the portal hands a newer copy), else the portal's copy. An
+ * authentication refusal is remembered until a new password comes, and wakes the portal sync.
  */
 using Npgsql;
 
@@ -19,8 +19,12 @@ public sealed class ConnexionChifa : IConnexionsChifa
     {
         _reglages = reglages;
         _portail = portail;
-        // Un nouveau mot de passe du portail mérite un nouvel essai.
-        _portail.MotDePasseChange += () => MotDePasseRefuse = false;
+        // Un nouveau mot de passe du portail remplace celui saisi sur la page et mérite un nouvel essai.
+        _portail.MotDePasseChange += () =>
+        {
+            File.Delete(CheminsAgent.SecretChifa);
+            MotDePasseRefuse = false;
+        };
     }
 
     /// <summary>La base a refusé le dernier mot de passe essayé.</summary>
@@ -29,7 +33,7 @@ public sealed class ConnexionChifa : IConnexionsChifa
     /// <summary>Une connexion vaut d'être tentée : pas de refus en attente d'un autre mot de passe.</summary>
     public bool PretAEssayer => !MotDePasseRefuse;
 
-    /// <summary>Le mot de passe saisi sur la page, conservé scellé ; il prime sur celui du portail.</summary>
+    /// <summary>Le mot de passe saisi sur la page, conservé scellé ; il prime sur celui du portail jusqu'à sa prochaine copie plus récente.</summary>
     public void DefinirMotDePasse(string motDePasse)
     {
         MagasinSecret.EcrireTexte(CheminsAgent.SecretChifa, motDePasse);

@@ -177,7 +177,7 @@ public sealed partial class LecteurChifa
             DateOnly? date = origine is null ? null : DateOnly.FromDateTime(origine.Value);
             var jours = Entier(lecteur, 4) ?? 0;
 
-            // Lines that Classer marks Absent take no part in the result.
+            // Lines that Classer marks Aucun take no part in the result.
             var etat = Renouvellements.Classer(date, jours, aujourdhui);
             if (etat == EtatRenouvellement.Aucun)
             {

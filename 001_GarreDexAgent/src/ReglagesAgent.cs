@@ -24,7 +24,7 @@ public sealed class ReglagesAgent
     public string ChifaUtilisateur { get; set; } = "pharm";
 
     /// <summary>L'adresse du relais. Par défaut, le relais officiel.</summary>
-    public string RelaisUrl { get; set; } = "https://relais.example";
+    public string RelaisUrl { get; set; } = Protocol.RelaisDeConfiance.UrlParDefaut;
 
     public int PortAppairage { get; set; } = 8099;
 
@@ -48,7 +48,7 @@ public sealed class ReglagesAgent
         if (!Protocol.RelaisDeConfiance.EstAutorise(RelaisUrl))
         {
             RelaisRefuse = RelaisUrl;
-            RelaisUrl = "https://relais.example";
+            RelaisUrl = Protocol.RelaisDeConfiance.UrlParDefaut;
         }
         return this;
     }

@@ -33,6 +33,7 @@ public class PosteChifaTests
         var dossier = Directory.CreateTempSubdirectory("garredex-schema-").FullName;
         await (Poste.Services(dossier)).DisposeAsync();
         var reglages = ReglagesAgent.Charger();
+        Assert.True(reglages.RelaisAutorise);
         reglages.ChifaBase = "postgres";
         reglages.Enregistrer();
         Assert.Equal(2, await Program.Main([$"--dossier={dossier}", $"--enregistrer-demo={dossier}/demo.json"]));
