@@ -8,6 +8,6 @@ pg_lsclusters -h | while read -r version nom reste; do pg_ctlcluster "$version" 
 psql_() { runuser -u postgres -- psql -v ON_ERROR_STOP=1 -q "$@"; }
 psql_ -c 'drop database if exists "CHIFA_OFFICINE"' -c 'drop role if exists pharm' \
       -c "create role pharm login password 'chifa-demo'" -c 'create database "CHIFA_OFFICINE" owner pharm'
-runuser -u postgres -- cat "$ici/schema.sql" "$ici/seed.sql" | PGPASSWORD=chifa-demo \
+cat "$ici/schema.sql" "$ici/seed.sql" | PGPASSWORD=chifa-demo \
     psql -v ON_ERROR_STOP=1 -q -h localhost -U pharm -d CHIFA_OFFICINE
 ln -sfn "$ici/CHIFA_OFFICINE" /CHIFA_OFFICINE
