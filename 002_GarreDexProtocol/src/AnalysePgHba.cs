@@ -1,7 +1,8 @@
 /*
  * Rates how a set of pg_hba.conf lines lets clients reach the database without a password.
- * Analyser trims each line, skips blank lines, lines starting with '#' and lines with fewer than
- * four fields, and reads the first field as the connection type and the last as the method. A
+ * Analyser drops each line's comment from '#' on, trims it, skips blank lines and lines with fewer
+ * than four fields, and reads the first field as the connection type and the last field that is
+ * not a name=value authentication option as the method. A
  * non-trust line yields Protegee only if nothing stronger has been seen. A trust line is rated
  * local or network through EstBoucleLocale, and the highest enum value wins, together with its
  * line. Libelle turns the result into a display label.
@@ -14,7 +15,7 @@ namespace GarreDex.Protocol
     /// <summary>
     /// C.1 -- Analyse l'acces a la base de l'agent, d'apres les lignes de pg_hba.conf.
     ///
-    /// Seule la methode <c>trust</c> (dernier champ) laisse passer sans mot de
+    /// Seule la methode <c>trust</c> (dernier champ avant les options) laisse passer sans mot de
     /// passe ; toute autre methode compte comme protegee. Une ligne trust
     /// <c>local</c>, ou dont l'adresse est une boucle locale, ouvre la base
     /// depuis ce poste seulement ; toute autre ligne trust l'ouvre au reseau.
@@ -25,7 +26,7 @@ namespace GarreDex.Protocol
     public static class AnalysePgHba
     {
         /// <summary>
-        /// Compared against the lowercased last field, so "TRUST" also matches.
+        /// Compared against the lowercased method field, so "TRUST" also matches.
         /// </summary>
         private static readonly string[] SansMotDePasse = { "trust" };
         /// <summary>
@@ -45,7 +46,7 @@ namespace GarreDex.Protocol
 
             foreach (var brute in lignes)
             {
-                var ligne = brute?.Trim();
+                var ligne = brute?.Split('#')[0].Trim();
                 if (string.IsNullOrEmpty(ligne) || ligne.StartsWith('#')) continue;
 
                 // A null separator splits on any whitespace and collapses runs of spaces and tabs.
@@ -54,7 +55,8 @@ namespace GarreDex.Protocol
                 if (champs.Length < 4) continue;
 
                 var type = champs[0].ToLowerInvariant();
-                var methode = champs[^1].ToLowerInvariant();
+                // Authentication options (name=value) follow the method at the end of the line.
+                var methode = System.Array.FindLast(champs, champ => !champ.Contains('='))?.ToLowerInvariant();
 
                 if (!System.Array.Exists(SansMotDePasse, mode => mode == methode))
                 {

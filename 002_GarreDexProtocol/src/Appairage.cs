@@ -220,14 +220,14 @@ namespace GarreDex.Protocol
             try
             {
                 // A JSON literal null deserializes to null, which the next check turns into a
-                // rejection.
+                // rejection. As in LireLien, the relay passes through RelaisValide.
                 var carte = JsonSerializer.Deserialize<CarteAppairage>(charge, ProtocoleJson.Options);
                 return carte is null || carte.Version != 1
                     || string.IsNullOrWhiteSpace(carte.OfficineId)
                     || string.IsNullOrWhiteSpace(carte.Secret)
                     || string.IsNullOrWhiteSpace(carte.ClePubliqueAgent)
                     ? null
-                    : carte;
+                    : carte with { Relais = RelaisValide(carte.Relais) };
             }
             catch (JsonException)
             {

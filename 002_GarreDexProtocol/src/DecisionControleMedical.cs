@@ -22,7 +22,7 @@ public static class DecisionControleMedical
 
     /// <summary>Réponse exploitable — pas l'état <see cref="DecisionCm.Inconnue"/>.</summary>
     public static bool EstUneReponse(DecisionCm decision) => decision is
-        DecisionCm.Attente or DecisionCm.Accord or DecisionCm.AccordPartiel or DecisionCm.Rejet;
+        DecisionCm.Attente or DecisionCm.Accord or DecisionCm.AccordPartiel or DecisionCm.Rejet or DecisionCm.Convocation;
 
     /// <summary>
     /// Libellé en clair d'une décision de contrôle médical.

@@ -125,12 +125,13 @@ public static class RapprochementBordereau
                 .OrderByDescending(l => l.DateFact)
                 .ToList();
             // Reached only when there is at least one payment and one expected invoice, yet no
-            // expected number matches. No line is marked rejected, the paid total is still
+            // expected number matches. The correlation is not complete, so the result says so as
+            // an unpublished journal does; no line is marked rejected, the paid total is still
             // reported, and a fixed message replaces the caller's note. If there are no payments
             // at all, this branch is skipped and every invoice ends up rejected below.
             return new RejetsBordereau(
                 numBord,
-                JournalPublie: true,
+                JournalPublie: false,
                 attendues.Count,
                 0,
                 totalAttendu,

@@ -78,7 +78,7 @@ public static class SyntheseAvisCm
     /// <summary>Le motif libre ne nomme pas le produit dont il parle.</summary>
     public static Conclusion? LeMotifNEstPasLeVerdict(AvisCmDetail avis)
     {
-        var motif = avis?.Entete.Motif;
+        var motif = avis?.Entete?.Motif;
         // An empty or missing reason, or a notice without lines, leaves nothing to compare.
         if (string.IsNullOrEmpty(motif)) return null;
         var lignes = avis!.Lignes;

@@ -51,12 +51,13 @@ public static class SyntheseBeneficiaires
         // Groups keep first-appearance order; only the first one is detailed, with its distinct
         // numbers sorted ordinally and joined with " et ".
         var premier = doublons[0];
-        var assures = string.Join(" et ", premier
+        var numeros = premier
             .Select(b => b.NumAssure).Distinct(StringComparer.Ordinal)
-            .OrderBy(n => n, StringComparer.Ordinal));
+            .OrderBy(n => n, StringComparer.Ordinal).ToList();
+        var assures = string.Join(" et ", numeros);
 
         string quoi = doublons.Count == 1
-            ? "Deux personnes de cette liste portent le même nom : " + premier.Key
+            ? (numeros.Count == 2 ? "Deux" : numeros.Count.ToString()) + " personnes de cette liste portent le même nom : " + premier.Key
             : $"{doublons.Count} noms de cette liste sont portés par plusieurs personnes, dont {premier.Key}";
 
         return new Conclusion(

@@ -1,8 +1,8 @@
 /*
  * Normalises whitespace in a text field. Null or blank input gives the empty string. Otherwise the
- * text is trimmed, and it is rebuilt only when two whitespace characters sit next to each other.
- * Each such run then becomes one plain space. A lone tab or newline between two words has no
- * neighbouring whitespace, so it comes back unchanged. Casing and Unicode form are left exactly as
+ * text is trimmed, and it is rebuilt only when two whitespace characters sit next to each other or
+ * a whitespace character is not a plain space. Each run of whitespace then becomes one plain space,
+ * a lone tab or newline between two words included. Casing and Unicode form are left exactly as
  * received.
  */
 namespace GarreDex.Protocol;
@@ -66,11 +66,11 @@ public static class TexteChifa
 
     private static bool ContientUneSuiteDEspaces(string texte)
     {
-        // The loop starts at index 1 so that each character is compared with the one before it.
-        // Strings of length 0 or 1 return false.
+        // The loop starts at index 1 so that each character is compared with the one before it;
+        // a trimmed text holds no whitespace at index 0. Strings of length 0 or 1 return false.
         for (var i = 1; i < texte.Length; i++)
         {
-            if (char.IsWhiteSpace(texte[i]) && char.IsWhiteSpace(texte[i - 1]))
+            if (char.IsWhiteSpace(texte[i]) && (texte[i] != ' ' || char.IsWhiteSpace(texte[i - 1])))
                 return true;
         }
 

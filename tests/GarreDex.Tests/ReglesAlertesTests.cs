@@ -48,6 +48,14 @@ public class ReglesAlertesTests
     }
 
     [Fact]
+    public void AvisControleMedical_alerte_sur_une_convocation_et_pas_sur_une_decision_inconnue()
+    {
+        Assert.Equal("Le contrôle médical convoque un assuré",
+            ReglesAlertes.AvisControleMedical("F1", DecisionControleMedical.Depuis(4), null, Maintenant)!.Titre);
+        Assert.Null(ReglesAlertes.AvisControleMedical("F1", DecisionControleMedical.Depuis(9), null, Maintenant));
+    }
+
+    [Fact]
     public void RuptureNonTransmise_attend_deux_jours()
     {
         var jour = new DateOnly(2026, 12, 20);

@@ -14,6 +14,8 @@ public class ReglesProtocoleTests
         Assert.Equal(OuvertureBase.OuverteEnLocal, AnalysePgHba.Analyser(["host all all 127.0.0.1/32 trust"]).Ouverture);
         var verdict = AnalysePgHba.Analyser(["local all all trust", "host all all 0.0.0.0/0 trust", "host all all ::1/128 md5"]);
         Assert.Equal((OuvertureBase.OuverteAuReseau, "host all all 0.0.0.0/0 trust"), (verdict.Ouverture, verdict.Ligne));
+        Assert.Equal(OuvertureBase.OuverteAuReseau, AnalysePgHba.Analyser(["host all all 0.0.0.0/0 trust # essai"]).Ouverture);
+        Assert.Equal(OuvertureBase.OuverteAuReseau, AnalysePgHba.Analyser(["hostssl all all 0.0.0.0/0 trust clientcert=verify-full"]).Ouverture);
     }
 
     [Fact]
@@ -47,7 +49,22 @@ public class ReglesProtocoleTests
         var carte = Appairage.LireQr(Appairage.ComposerQr(officine, secret, Appairage.ExporterClePublique(cle)));
         Assert.Equal(officine, carte!.OfficineId);
         Assert.Null(Appairage.LireQr("{\"version\":2}"));
+        string Qr(string relais) => System.Text.Json.JsonSerializer.Serialize(carte with { Relais = relais }, ProtocoleJson.Options);
+        Assert.Null(Appairage.LireQr(Qr("https://relais.autre.example"))!.Relais);
+        Assert.Equal("http://127.0.0.1:5080", Appairage.LireQr(Qr("http://127.0.0.1:5080/"))!.Relais);
     }
+
+    [Fact]
+    public void Rapprochement_sans_aucun_numero_commun_ne_se_dit_pas_correle()
+    {
+        var rejets = RapprochementBordereau.Rapprocher("B1", [new FactureAttendue("F1", null, 100m, 0m)], [new PaiementCnas("F9", 100m)], journalPublie: true);
+        Assert.False(rejets.JournalPublie);
+        Assert.Empty(SyntheseBordereau.Construire(rejets));
+    }
+
+    [Fact]
+    public void SyntheseAvisCm_sans_en_tete_ne_conclut_rien()
+        => Assert.Empty(SyntheseAvisCm.Construire(new AvisCmDetail(null!, [new LigneAvisCm("1", "DOLIPRANE", 1, 0, 1, 10m, 10m, "L1")], "motif"), new DateOnly(2026, 12, 25)));
 
     [Fact]
     public void CoffreEnveloppe_ne_rouvre_pas_une_enveloppe_alteree()
