@@ -167,12 +167,13 @@ public sealed class CacheAgent
     public long RemplacerListeNoire(IEnumerable<string> numerosSerie, int taillePaquet = 50_000)
     {
         using var connexion = Ouvrir();
-        using (var vider = connexion.CreateCommand())
+        using (var preparer = connexion.CreateCommand())
         {
-            // The table is emptied first, so afterwards it holds only the numbers passed to this
-            // call.
-            vider.CommandText = "delete from liste_noire";
-            vider.ExecuteNonQuery();
+            // The batches go to a temporary table of this connection, so readers keep the whole
+            // mirror while the copy runs, and a copy that fails leaves it as it was. A pooled
+            // connection may still hold the table of an earlier failed copy.
+            preparer.CommandText = "drop table if exists temp.nouvelle_liste; create temp table nouvelle_liste (num_serie text primary key) without rowid";
+            preparer.ExecuteNonQuery();
         }
 
         // total counts every non-blank number sent to the insert, including duplicates that
@@ -183,7 +184,7 @@ public sealed class CacheAgent
         cmd.Transaction = transaction;
         // One command and one parameter are reused for every row; only the parameter value changes
         // inside the loop.
-        cmd.CommandText = "insert or ignore into liste_noire (num_serie) values ($n)";
+        cmd.CommandText = "insert or ignore into nouvelle_liste (num_serie) values ($n)";
         var p = cmd.CreateParameter();
         p.ParameterName = "$n";
         cmd.Parameters.Add(p);
@@ -210,9 +211,16 @@ public sealed class CacheAgent
                 }
             }
 
-            // Commits the last partial batch. If an exception escapes the loop, the finally
-            // disposes the open transaction, which rolls back only the current batch; batches
-            // committed earlier stay in place.
+            // The mirror is emptied and refilled from the new list in the last transaction, with
+            // the last partial batch, so afterwards it holds only the numbers passed to this call.
+            // If an exception escapes the loop, the finally disposes the open transaction and the
+            // mirror keeps its old rows.
+            using (var vider = connexion.CreateCommand())
+            {
+                vider.Transaction = transaction;
+                vider.CommandText = "delete from liste_noire; insert into liste_noire select num_serie from nouvelle_liste; drop table nouvelle_liste";
+                vider.ExecuteNonQuery();
+            }
             transaction.Commit();
         }
         finally
@@ -276,13 +284,13 @@ public sealed class CacheAgent
         cmd.CommandText = """
             select cle, type, gravite, titre, detail, survenue_le, argument
               from alerte
-             where survenue_le >= $depuis
-             order by survenue_le desc
+             where julianday(survenue_le) >= julianday($depuis)
+             order by julianday(survenue_le) desc
              limit $max
             """;
-        // survenue_le is compared as text with a cutoff written in the same round-trip format.
-        // Example: a 24-hour window queried at 10:00 keeps alerts whose stored text is at or after
-        // 10:00 of the previous day, newest first, capped at maximum.
+        // survenue_le and the cutoff, both in round-trip format, are compared as instants through
+        // julianday, which reads their offsets. Example: a 24-hour window queried at 10:00 keeps
+        // alerts stamped at or after 10:00 of the previous day, newest first, capped at maximum.
         cmd.Parameters.AddWithValue("$depuis", (DateTimeOffset.Now - fenetre).ToString("O"));
         cmd.Parameters.AddWithValue("$max", maximum);
 
@@ -306,9 +314,9 @@ public sealed class CacheAgent
     {
         using var connexion = Ouvrir();
         using var cmd = connexion.CreateCommand();
-        // Uses the same text comparison as AlertesRecentes but is strict, so an alert stamped
-        // exactly at the limit is kept.
-        cmd.CommandText = "delete from alerte where survenue_le < $limite";
+        // Uses the same comparison as AlertesRecentes but is strict, so an alert stamped exactly at
+        // the limit is kept.
+        cmd.CommandText = "delete from alerte where julianday(survenue_le) < julianday($limite)";
         cmd.Parameters.AddWithValue("$limite", (DateTimeOffset.Now - garde).ToString("O"));
         cmd.ExecuteNonQuery();
     }

@@ -2,7 +2,8 @@
  * Turns a list of alerts into one DemandePush for the paired office. The first MaximumParEnvoi
  * alerts become summaries and the rest are only counted, then the request is handed to the
  * injectable Transport delegate. With no alerts or no Transport, nothing is sent. Cancellation
- * reaches the caller, while any other exception is logged as a warning.
+ * reaches the caller, while any other exception is logged as a warning and reported by a false
+ * return, as is a relay that did not take the request.
  */
 using System.Net.Http.Json;
 using Microsoft.AspNetCore.SignalR.Client;
@@ -14,7 +15,7 @@ namespace GarreDex.Agent;
 /// <summary>
 /// Pousse les alertes au relais pour qu'il <b>notifie sans attendre l'interrogation</b> de l'app.
 /// Au plus <see cref="MaximumParEnvoi"/> alertes partent par envoi ; les suivantes sont seulement
-/// comptées et restent dans l'app. Un échec de transmission est journalisé, jamais propagé.
+/// comptées et restent dans l'app. Un échec de transmission est journalisé et rendu faux, jamais propagé.
 /// </summary>
 public sealed class ExpediteurPush(ServiceAppairage appairage, ILogger<ExpediteurPush> journal)
 {
@@ -24,13 +25,14 @@ public sealed class ExpediteurPush(ServiceAppairage appairage, ILogger<Expediteu
     /// <summary>Le trajet vers le relais, injectable : rend vrai si le relais a pris la demande.</summary>
     public Func<DemandePush, CancellationToken, Task<bool>>? Transport { get; set; }
 
-    public async Task PousserAsync(IReadOnlyList<Alerte> alertes, CancellationToken jeton)
+    /// <returns>Faux si le relais n'a pas pris la demande ; vrai sinon, y compris sans rien à envoyer ni lien au relais.</returns>
+    public async Task<bool> PousserAsync(IReadOnlyList<Alerte> alertes, CancellationToken jeton)
     {
-        if (alertes.Count is 0) return;
+        if (alertes.Count is 0) return true;
         if (Transport is null)
         {
             journal.LogDebug("Aucun lien au relais : {Nombre} alerte(s) restent dans l'app.", alertes.Count);
-            return;
+            return true;
         }
         // With 8 alerts, 5 summaries are sent and the remainder field is 8 − 5 = 3; with 3 alerts,
         // the remainder is 0.
@@ -41,12 +43,14 @@ public sealed class ExpediteurPush(ServiceAppairage appairage, ILogger<Expediteu
         try
         {
             // A false return means the relay did not take the request; that case is not logged.
-            if (await Transport(demande, jeton).ConfigureAwait(false))
-                journal.LogInformation("{Nombre} notification(s) confiée(s) au relais.", aPousser.Count);
+            if (!await Transport(demande, jeton).ConfigureAwait(false)) return false;
+            journal.LogInformation("{Nombre} notification(s) confiée(s) au relais.", aPousser.Count);
+            return true;
         }
         catch (Exception echec) when (echec is not OperationCanceledException)
         {
             journal.LogWarning("Notifications non transmises ({Message}).", echec.Message);
+            return false;
         }
     }
 }

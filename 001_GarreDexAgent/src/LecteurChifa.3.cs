@@ -249,6 +249,7 @@ public sealed partial class LecteurChifa
         // queries are run.
         await using var connexion = await connexions.OuvrirAsync(jeton).ConfigureAwait(false);
         MedicamentResume medicament;
+        string nomCom;
         await using (var commande = new NpgsqlCommand(
             @"select m.num_enr, m.nom_com, m.dosage, m.unite, m.conditionnement, fo.libelle_court,
 m.nom_dci, m.tarif_ref, m.taux, m.remboursable, m.tableau, m.generic
@@ -260,6 +261,7 @@ m.nom_dci, m.tarif_ref, m.taux, m.remboursable, m.tableau, m.generic
             await using var lecteur = await commande.ExecuteReaderAsync(jeton).ConfigureAwait(false);
             if (!await lecteur.ReadAsync(jeton).ConfigureAwait(false)) return null;
             medicament = LireMedicament(lecteur);
+            nomCom = Texte(lecteur, 1) ?? string.Empty;
         }
 
         // Tous les medicaments qui partagent la meme DCI. On exclut le medicament lui-meme.
@@ -272,11 +274,12 @@ m.nom_dci, m.tarif_ref, m.taux, m.remboursable, m.tableau, m.generic
                 }).ConfigureAwait(false)
                 : new List<MedicamentResume>();
 
-        // Aussi le reste de la gamme (autre forme ou dosage).
-        List<MedicamentResume> meme_nom = medicament.Designation.Length > 0
+        // Aussi le reste de la gamme (autre forme ou dosage), sur le nom de commerce seul : la
+        // désignation composée porte aussi dosage, forme et conditionnement.
+        List<MedicamentResume> meme_nom = nomCom.Length > 0
             ? await VoisinsAsync(connexion, "where m.nom_com = @nom and m.num_enr <> @num", jeton, cmd =>
             {
-                cmd.Parameters.AddWithValue("nom", medicament.Designation);
+                cmd.Parameters.AddWithValue("nom", nomCom);
                 cmd.Parameters.AddWithValue("num", numEnr);
             }).ConfigureAwait(false)
             : new List<MedicamentResume>();

@@ -126,15 +126,16 @@ public sealed partial class LecteurChifa
             // récent au plus ancien.
             var mois = new List<LigneActivite>();
             // 'YYYY-MM' strings sort in calendar order, so descending order with limit 12 keeps
-            // the latest months; months without invoices are absent, so the twelve rows can span
-            // more than a year.
+            // the latest months; undated invoices come last, so their row takes no real month's
+            // slot; months without invoices are absent, so the twelve rows can span more than a
+            // year.
             await using (var commande = new NpgsqlCommand(
                 @"select to_char(date_fact, 'YYYY-MM') m, count(*),
        coalesce(sum(mont_off), 0) + coalesce(sum(mont_maj), 0)
          + coalesce(sum(mont_maj_fae), 0)
   from facture
  group by 1
- order by 1 desc
+ order by 1 desc nulls last
  limit 12",
                 connexion))
             await using (var lecteur = await commande.ExecuteReaderAsync(jeton).ConfigureAwait(false))

@@ -1,11 +1,12 @@
 /*
  * Keeps a sealed local copy of a password in step with a remote portal and hands it out on
  * request. RelierAsync posts the account credentials once, seals the bearer token the portal
- * returns through MagasinSecret, then runs a first SynchroniserAsync. DelierAsync notifies the
- * portal and deletes that token. SynchroniserAsync runs one cycle at a time behind a lock and
- * calls DemanderAsync, which sends the known version with a fresh RSA public key; only a verified
- * reply overwrites the sealed copy and raises MotDePasseChange. VeilleurSecretChifa drives these
- * cycles on a timer, and SignalerRefus can cut its wait short through a single-slot semaphore.
+ * returns through MagasinSecret, drops the copy held so far, then runs a first SynchroniserAsync.
+ * DelierAsync notifies the portal and deletes that token. SynchroniserAsync runs one cycle at a
+ * time behind a lock and calls DemanderAsync, which sends the known version with a fresh RSA public
+ * key; only a verified reply overwrites the sealed copy and raises MotDePasseChange.
+ * VeilleurSecretChifa drives these cycles on a timer, and SignalerRefus can cut its wait short
+ * through a single-slot semaphore.
  */
 using System.Net;
 using System.Net.Http.Json;
@@ -170,6 +171,9 @@ public sealed class SecretChifaPortail
             MagasinSecret.EcrireTexte(
                 CheminsAgent.LiaisonPortail,
                 JsonSerializer.Serialize(new Liaison(relie.Jeton, relie.Email), Json));
+            // The copy held here may be another account's: its version means nothing to this
+            // one, so the first synchronisation below asks from version 0.
+            Effacer(CheminsAgent.SecretChifaPortail);
             _journal.LogInformation("Poste relié au compte {Email}.", relie.Email);
         }
 

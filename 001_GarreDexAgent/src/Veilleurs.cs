@@ -2,10 +2,11 @@
  * Two hosted loops watch the CHIFA database. VeilleurAlertes waits 40 seconds and then, every 10
  * minutes, gathers candidate alerts (stale lists, medical-review notices, expiring rights, paid or
  * overdue bordereaux, untransmitted shortages, directory backup, database opening). It lets the
- * cache keep only the new ones and pushes those in order, except on the very first pass, which
- * records without pushing. VeilleurPoste waits 20 seconds and checks the schema until it gets an
- * answer. Each cycle it then reads the workstation state and summaries through the request handler
- * and refreshes claims and the blacklist mirror, logging failures instead of stopping.
+ * cache keep only the new ones and pushes those in order, with those whose push failed before,
+ * except on the very first pass, which records without pushing. VeilleurPoste waits 20 seconds and
+ * checks the schema until it gets an answer. Each cycle it then reads the workstation state and
+ * summaries through the request handler and refreshes claims and the blacklist mirror, logging
+ * failures instead of stopping.
  */
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
@@ -43,6 +44,10 @@ public sealed class VeilleurAlertes(
     /// new alerts are recorded but not pushed.
     /// </summary>
     private const string ReperePremierPassage = "alertes:premier-passage-fait";
+    /// <summary>
+    /// Cache marker holding, as JSON, the alerts whose push failed; they go with the next push.
+    /// </summary>
+    private const string RepereAPousser = "alertes:a-pousser";
     /// <summary>
     /// Age handed to PurgerAlertes after every recording.
     /// </summary>
@@ -119,12 +124,16 @@ public sealed class VeilleurAlertes(
                 nouvelles.Count);
             return Array.Empty<Alerte>();
         }
-        if (nouvelles.Count == 0) return Array.Empty<Alerte>();
+        var enAttente = System.Text.Json.JsonSerializer.Deserialize<List<Alerte>>(
+            cache.LireRepere(RepereAPousser) ?? "[]", ProtocoleJson.Options)!;
+        if (nouvelles.Count == 0 && enAttente.Count == 0) return Array.Empty<Alerte>();
 
         journal.LogInformation("{Nombre} alerte(s) nouvelle(s).", nouvelles.Count);
         // Only the pushed copy is sorted by Ordonner; the returned list keeps the order given by
-        // the cache.
-        await push.PousserAsync(ReglesAlertes.Ordonner(nouvelles), jeton);
+        // the cache. A failed push keeps its alerts for the next pass.
+        var aPousser = enAttente.Concat(nouvelles).ToList();
+        bool pousse = await push.PousserAsync(ReglesAlertes.Ordonner(aPousser), jeton);
+        cache.EcrireRepere(RepereAPousser, pousse ? null : System.Text.Json.JsonSerializer.Serialize(aPousser, ProtocoleJson.Options));
         return nouvelles;
     }
 

@@ -37,7 +37,12 @@ public class PortailCnasTests
         Assert.Contains(Portail.Program.Email, await Http.GetStringAsync(page + "/"));
 
         await PosterAsync(page + "/compte/delier", Formulaire());
-        Assert.Null(agent.Services.GetRequiredService<SecretChifaPortail>().CompteRelie);
+        var secret = agent.Services.GetRequiredService<SecretChifaPortail>();
+        Assert.Null(secret.CompteRelie);
+
+        MagasinSecret.EcrireTexte(CheminsAgent.SecretChifaPortail, "{\"version\":1,\"motDePasse\":\"celui-d-un-autre-compte\"}");
+        await PosterAsync(page + "/compte/relier", Formulaire(("email", Portail.Program.Email), ("motdepasse", Portail.Program.MotDePasse)));
+        Assert.Equal(Portail.Program.MotDePasseChifa, secret.MotDePasse());
         await agent.StopAsync();
     }
 

@@ -47,6 +47,10 @@ public class PosteChifaTests
         var verdict = (await Demander(services, "liste-noire", " 2345678901 ")).Lire<VerdictListeNoire>()!;
         Assert.True(verdict.Bloquee);
         Assert.False((await Demander(services, "liste-noire", "9999999999")).Lire<VerdictListeNoire>()!.Bloquee);
+
+        static IEnumerable<string> CopieInterrompue() { yield return "1111111111"; throw new IOException("lien coupé"); }
+        Assert.Throws<IOException>(() => services.GetRequiredService<CacheAgent>().RemplacerListeNoire(CopieInterrompue()));
+        Assert.True((await Demander(services, "liste-noire", "2345678901")).Lire<VerdictListeNoire>()!.Bloquee);
     }
 
     [Fact]
@@ -69,6 +73,7 @@ public class PosteChifaTests
         Assert.True((await Demander(services, "ping")).Ok);
         Assert.Contains("Samia", JsonSerializer.Serialize((await Demander(services, "chercher-beneficiaire", "BENALI")).Donnees));
         Assert.Contains("01A003", JsonSerializer.Serialize((await Demander(services, "chercher-medicament", "doliprane")).Donnees));
+        Assert.Contains((await services.GetRequiredService<LecteurChifa>().FicheMedicamentAsync("01A003", default))!.Homonymes, m => m.NumEnr == "01A001");
         Assert.True((await Demander(services, "enregistrer-telephone", "900000000044|00|0555 12 34 56")).Ok);
         Assert.Equal("0555123456", (await Demander(services, "fiche-patient", "900000000044|00")).Lire<FichePatient>()!.Telephone);
         Assert.False((await Demander(services, "fiche-patient", "900000000044")).Ok);

@@ -34,8 +34,14 @@ public class RelaisTests
         var veilleur = agent.Services.GetRequiredService<VeilleurAlertes>();
         Assert.Empty(await veilleur.PasserAsync(default));
         Assert.Equal(0, await Telephone.DemanderAsync(url, "enregistrer-telephone", "900000000022|00|0661 22 33 44", sortie));
+        var push = agent.Services.GetRequiredService<ExpediteurPush>();
+        var transport = push.Transport;
+        push.Transport = (_, _) => throw new HttpRequestException("réseau coupé");
         Assert.Contains(await veilleur.PasserAsync(default), a => a.Type == TypesAlerte.AnnuaireNonSauvegarde);
-        Assert.Contains(relais.Services.GetRequiredService<Relais.Relais>().Pousses, p => p.Alertes.Count > 0);
+        Assert.Empty(relais.Services.GetRequiredService<Relais.Relais>().Pousses);
+        push.Transport = transport;
+        Assert.Empty(await veilleur.PasserAsync(default));
+        Assert.Contains(relais.Services.GetRequiredService<Relais.Relais>().Pousses, p => p.Alertes.Any(a => a.Type == TypesAlerte.AnnuaireNonSauvegarde));
 
         var miseAJour = await new MiseAJourAgent(http, url, FormatMiseAJour.ClesDeConfiance, new Version(1, 0)).PreparerAsync(default);
         Assert.Equal("manifeste refusé : signature refusée", miseAJour.Constat);
