@@ -81,15 +81,14 @@ public static class MagasinSecret
         if (ancienne != null)
         {
             // Clé enregistrée mais inimportable : on en crée une nouvelle.
-            var cle = ECDiffieHellman.Create();
             try
             {
+                var cle = ECDiffieHellman.Create();
                 cle.ImportPkcs8PrivateKey(ancienne, out _);
                 return cle;
             }
             catch (CryptographicException)
             {
-                cle.Dispose();
             }
             finally
             {

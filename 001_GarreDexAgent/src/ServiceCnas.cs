@@ -49,8 +49,6 @@ public sealed class ServiceCnas(ILogger<ServiceCnas> journal, ReglagesAgent regl
         // access.
         if (JetonIdentification(codePs) is not { } cle)
             return new Resultat<EtatCnas>(null, "Code PS absent ou non numérique : la CNAS ne peut pas être interrogée.");
-        // The token is computed on the trimmed code; the path and the header carry that same code.
-        codePs = codePs.Trim();
 
         // The 30-second HttpClient timeout surfaces as an OperationCanceledException while the
         // caller's token is not cancelled, so it falls to the general catch and reads as
@@ -89,7 +87,6 @@ public sealed class ServiceCnas(ILogger<ServiceCnas> journal, ReglagesAgent regl
             return new Resultat<JournalPaiementCnas>(null, "Bordereau ou centre manquant.");
         if (JetonIdentification(codePs) is not { } cle)
             return new Resultat<JournalPaiementCnas>(null, "Code PS absent ou non numérique.");
-        codePs = codePs.Trim();
 
         try
         {
