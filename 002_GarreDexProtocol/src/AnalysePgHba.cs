@@ -47,7 +47,7 @@ namespace GarreDex.Protocol
             foreach (var brute in lignes)
             {
                 var ligne = brute?.Split('#')[0].Trim();
-                if (string.IsNullOrEmpty(ligne) || ligne.StartsWith('#')) continue;
+                if (string.IsNullOrEmpty(ligne)) continue;
 
                 // A null separator splits on any whitespace and collapses runs of spaces and tabs.
                 var champs = ligne.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries);
