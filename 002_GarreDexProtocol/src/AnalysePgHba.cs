@@ -13,7 +13,7 @@ using System.Collections.Generic;
 namespace GarreDex.Protocol
 {
     /// <summary>
-    /// C.1 -- Analyse l'acces a la base de l'agent, d'apres les lignes de pg_hba.conf.
+    /// Analyse l'acces a la base de l'agent, d'apres les lignes de pg_hba.conf.
     ///
     /// Seule la methode <c>trust</c> (dernier champ avant les options) laisse passer sans mot de
     /// passe ; toute autre methode compte comme protegee. Une ligne trust

@@ -9,7 +9,7 @@ using System.Linq;
 
 namespace GarreDex.Protocol
 {
-    /// <summary>Tranches d'ancienneté F.2 ; DIA au-delà de 90 jours.</summary>
+    /// <summary>Tranches d'ancienneté ; DIA au-delà de 90 jours.</summary>
     public static class AncienneteCreances
     {
         /// <summary>

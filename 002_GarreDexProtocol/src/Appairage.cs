@@ -6,7 +6,7 @@ using System.Text.Json;
 namespace GarreDex.Protocol
 {
     /// <summary>
-    /// B.3. Appairage agent - appareil officine.
+    /// Appairage agent - appareil officine.
     ///
     /// Deux façons de transmettre l'appairage du canal chiffré :
     ///   - <b>QR</b>    : un JSON <see cref="CarteAppairage"/> ( scanner, caméra ) ;

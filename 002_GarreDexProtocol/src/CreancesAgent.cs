@@ -6,7 +6,7 @@ using System;
 
 namespace GarreDex.Protocol
 {
-    /// <summary>Origine de la date servant à l'ancienneté d'une créance .</summary>
+    /// <summary>Origine de la date servant à l'ancienneté d'une créance.</summary>
     public enum SourceDateCreance
     {
         /// <summary>
@@ -32,10 +32,10 @@ namespace GarreDex.Protocol
         De61a90,
         PlusDe90,
 
-        /// <summary>Date absente ou illisible .</summary>
+        /// <summary>Date absente ou illisible.</summary>
         Indatable
     }
 
-    /// <summary>Une tranche telle que l'officine l'affiche  .</summary>
+    /// <summary>Une tranche telle que l'officine l'affiche.</summary>
     public sealed record TrancheCreance(string Cle, string Libelle, int Nombre, decimal Du);
 }

@@ -6,7 +6,7 @@
 namespace GarreDex.Protocol;
 
 /// <summary>
-/// Appairage du téléphone (docs/architecture.md §7, §11.2).
+/// Appairage du téléphone.
 /// Le téléphone prouve qu'il tient la clé publique de l'officine (fingerprint + nom,
 /// passés en clair par le lien) en renvoyant cette clé scellée pour l'officine.
 /// Le poste ouvre, compare à ce qu'il lit LUI-MÊME en base, et répond.

@@ -6,7 +6,7 @@
 namespace GarreDex.Protocol;
 
 /// <summary>
-/// État du poste + fraîcheur des référentiels (docs/architecture.md §7, §14.5).
+/// État du poste + fraîcheur des référentiels.
 /// </summary>
 public sealed record FraicheurListe(
     string Nom,

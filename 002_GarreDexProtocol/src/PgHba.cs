@@ -16,6 +16,6 @@ namespace GarreDex.Protocol
         OuverteAuReseau
     }
 
-    /// <summary>Verdict retenu par l'analyse (D.1, C.1) .</summary>
+    /// <summary>Verdict retenu par l'analyse.</summary>
     public sealed record VerdictPgHba(OuvertureBase Ouverture, string Ligne = "");
 }

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 namespace GarreDex.Protocol
 {
     /// <summary>
-    /// B.1 — Alerte poussée vers l'officine : clé, type, gravité et titre.
+    /// Alerte poussée vers l'officine : clé, type, gravité et titre.
     /// </summary>
     public sealed record AlertePoussee(string Cle, string Type, string Gravite, string Titre);
 

@@ -1,9 +1,9 @@
 namespace GarreDex.Protocol;
 
 /// <summary>
-/// Résumé financier d'une journée (docs/architecture.md §7).
+/// Résumé financier d'une journée.
 /// Part caisse et ticket modérateur recalculés à partir des CODES + taux VENDEUR
-/// (jamais des décimaux de tarif) — c'est l'esprit de la V2.
+/// (jamais des décimaux de tarif).
 /// </summary>
 public sealed record ResumeJour(
     DateOnly Jour,
