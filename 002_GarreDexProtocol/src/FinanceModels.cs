@@ -1,5 +1,3 @@
-using GarreDex.Protocol.Adherents;
-
 namespace GarreDex.Protocol;
 
 /// <summary>

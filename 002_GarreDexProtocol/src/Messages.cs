@@ -4,8 +4,6 @@
  */
 using System.Text.Json;
 
-namespace GarreDex.Protocol.Adherents { }
-
 namespace GarreDex.Protocol
 {
     /// <summary>Les options JSON communes aux deux côtés du lien.</summary>

@@ -9,7 +9,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Off = GarreDex.Protocol.Presentation.Formats;
+using GarreDex.Protocol.Presentation;
 
 namespace GarreDex.Protocol;
 
@@ -88,9 +88,9 @@ public static class SyntheseAccueil
             Titre: memeNiveau
                 ? "Le mois suit " + nomPrecedent
                 : "Le mois finira plus " + (enHausse ? "haut" : "bas") + " " + Que(nomPrecedent),
-            Constat: $"{Capitale(NomMois(aujourdhui))} a rapporté {Off.DinarsRonds(mois.Total)} en {Presentation.Accord.Nom(jourDuMois, "jour", null)}. "
-                + $"Au même rythme, le mois finira autour de {Off.DinarsRonds(projection)}, "
-                + $"contre {Off.DinarsRonds(mois.TotalMoisPrecedent)} en {Off.MoisLong($"{precedent.Year:D4}-{precedent.Month:D2}")} — "
+            Constat: $"{Capitale(NomMois(aujourdhui))} a rapporté {Formats.DinarsRonds(mois.Total)} en {Presentation.Accord.Nom(jourDuMois, "jour", null)}. "
+                + $"Au même rythme, le mois finira autour de {Formats.DinarsRonds(projection)}, "
+                + $"contre {Formats.DinarsRonds(mois.TotalMoisPrecedent)} en {Formats.MoisLong($"{precedent.Year:D4}-{precedent.Month:D2}")} — "
                 + (memeNiveau ? "soit le même niveau" : "soit " + Part(Math.Abs(ecart)) + " de " + (enHausse ? "plus" : "moins")) + ".",
             Recommandation: "C'est une projection sur le rythme des jours écoulés : elle se resserre à chaque journée facturée."
                 + (enHausse || memeNiveau ? string.Empty : " Avant d'y voir un creux commercial : un jour où le poste n'a pas facturé compte ici comme un jour vide."),
@@ -139,7 +139,7 @@ public static class SyntheseAccueil
 
         return new Conclusion(
             Titre: enCreux ? "Journée creuse" : "Belle journée",
-            Constat: $"{Presentation.Accord.Nom(jour.NbFactures, "facture", null)} aujourd'hui, contre {Off.Nombre(habituel, 1)} en moyenne sur les {Presentation.Accord.Nom(autres, "jour", null)} d'avant.",
+            Constat: $"{Presentation.Accord.Nom(jour.NbFactures, "facture", null)} aujourd'hui, contre {Formats.Nombre(habituel, 1)} en moyenne sur les {Presentation.Accord.Nom(autres, "jour", null)} d'avant.",
             Recommandation: enCreux
                 ? "Avant d'y voir une baisse de fréquentation : vérifiez que le poste a bien facturé. Une ordonnance laissée en instance, non signée, ne compte pas ici."
                 : null,
@@ -167,7 +167,7 @@ public static class SyntheseAccueil
 
         return new Conclusion(
             Titre: "Ce mois a été facturé sur des tarifs périmés",
-            Constat: $"{Off.DinarsRonds(mois.Total)} facturés ce mois, alors que vos tarifs de "
+            Constat: $"{Formats.DinarsRonds(mois.Total)} facturés ce mois, alors que vos tarifs de "
                 + $"référence datent de {detail}. Un tarif qui a baissé depuis se solde par un "
                 + "rejet au bordereau, des semaines plus tard, l'argent déjà avancé.",
             Recommandation: "La mise à jour se fait depuis CHIFA, au poste : c'est le geste qui coûte "
@@ -190,22 +190,22 @@ public static class SyntheseAccueil
     }
 
     /// <summary>
-    /// Gives the month name in the Off.Fr culture; where it opens a sentence it is passed through
+    /// Gives the month name in the Formats.Fr culture; where it opens a sentence it is passed through
     /// Capitale.
     /// </summary>
     private static string NomMois(DateOnly jour)
-        => new DateTime(jour.Year, jour.Month, 1).ToString("MMMM", Off.Fr);
+        => new DateTime(jour.Year, jour.Month, 1).ToString("MMMM", Formats.Fr);
 
     private static string Que(string nomMois) => Presentation.Elision.Que(nomMois);
     private static string De(string nomMois) => Presentation.Elision.De(nomMois);
 
     /// <summary>
-    /// Upper-cases only the first character, using Off.Fr rules; an empty string is returned
+    /// Upper-cases only the first character, using Formats.Fr rules; an empty string is returned
     /// unchanged.
     /// </summary>
     private static string Capitale(string texte)
-        => texte.Length == 0 ? texte : char.ToUpper(texte[0], Off.Fr) + texte[1..];
+        => texte.Length == 0 ? texte : char.ToUpper(texte[0], Formats.Fr) + texte[1..];
 
     /// <summary>Un pourcentage sans décimale : <c>12 %</c>.</summary>
-    private static string Part(decimal pourcent) => Off.Nombre(pourcent, 0) + " %";
+    private static string Part(decimal pourcent) => Formats.Nombre(pourcent, 0) + " %";
 }
