@@ -27,8 +27,8 @@ namespace GarreDex.Protocol
         {
             // The closure date wins whenever DatesChifa.ReelleJour returns a day for it; the last
             // invoice date is used only otherwise.
-            if (DatesChifa.ReelleJour(cloture) is { } projet)
-                return (projet, SourceDateCreance.Cloture);
+            if (DatesChifa.ReelleJour(cloture) is { } jourCloture)
+                return (jourCloture, SourceDateCreance.Cloture);
 
             if (DatesChifa.ReelleJour(derniereFacture) is { } facture)
                 return (facture, SourceDateCreance.DerniereFacture);

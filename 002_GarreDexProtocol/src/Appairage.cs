@@ -56,7 +56,7 @@ namespace GarreDex.Protocol
                 importee.ImportSubjectPublicKeyInfo(Convert.FromBase64String(base64), out _);
                 return importee.PublicKey;
             }
-            catch (Exception flux) when (flux is FormatException or CryptographicException)
+            catch (Exception erreur) when (erreur is FormatException or CryptographicException)
             {
                 // Bad base64 or unreadable key data gives null instead of an exception.
                 return null;

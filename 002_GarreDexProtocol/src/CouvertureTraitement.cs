@@ -23,7 +23,7 @@ public sealed class CouvertureTraitement
     public const int JoursImminence = 3;
 
     /// <summary>Au-delà, le libellé ne compte plus les jours depuis la fin et dit « terminé ».</summary>
-    public const int JoursAuDelaDesquelsOnNeCompteplus = 90;
+    public const int JoursAuDelaDesquelsOnNeComptePlus = 90;
 
     /// <summary>
     /// Only Calculer and the Inconnue field can create instances, so outside code cannot pair a
@@ -67,7 +67,7 @@ public sealed class CouvertureTraitement
         EtatCouverture.Couvert => JoursRestants == 1 ? "encore 1 j" : $"encore {JoursRestants} j",
         EtatCouverture.BientotFini => JoursRestants == 1 ? "encore 1 j" : $"encore {JoursRestants} j",
         EtatCouverture.Echue when JoursDepuisFin == 0 => "à renouveler",
-        EtatCouverture.Echue when JoursDepuisFin > JoursAuDelaDesquelsOnNeCompteplus => "terminé",
+        EtatCouverture.Echue when JoursDepuisFin > JoursAuDelaDesquelsOnNeComptePlus => "terminé",
         EtatCouverture.Echue => $"fini depuis {JoursDepuisFin} j",
         _ => string.Empty,
     };

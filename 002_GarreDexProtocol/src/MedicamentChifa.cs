@@ -51,10 +51,10 @@ public static class MedicamentChifa
             morceaux.Add(forme);
         }
 
-        string? unite_ = Propre(conditionnement);
-        if (unite_ is not null)
+        string? conditionnementPropre = Propre(conditionnement);
+        if (conditionnementPropre is not null)
         {
-            morceaux.Add(unite_);
+            morceaux.Add(conditionnementPropre);
         }
 
         return TexteChifa.Resserrer(string.Join(" ", morceaux));
@@ -69,23 +69,23 @@ public static class MedicamentChifa
     public static string? ComposerDosage(string? dosage, string? unite)
     {
         string? numerique = Propre(dosage);
-        string? unite_ = Propre(unite);
+        string? unitePropre = Propre(unite);
 
         // With no numeric value, the unit alone (or null) is returned: a blank dosage with unit MG
         // gives MG.
         if (numerique is null)
         {
-            return unite_;
+            return unitePropre;
         }
 
-        if (unite_ is null)
+        if (unitePropre is null)
         {
             return numerique;
         }
 
         // Ne pas doubler si le dosage porte déjà son unité de lui-même (0.5%, 25MG/5ML, 200MG)
         if (numerique.Replace(" ", string.Empty).Contains(
-                unite_.Replace(" ", string.Empty), StringComparison.OrdinalIgnoreCase))
+                unitePropre.Replace(" ", string.Empty), StringComparison.OrdinalIgnoreCase))
         {
             // Example: dosage 25MG/5ML with unit mg matches once spaces are removed and case is
             // ignored, so it stays 25MG/5ML.
@@ -94,7 +94,7 @@ public static class MedicamentChifa
 
         // Un dosage qui contient déjà une lettre ou un « % » porte sa propre unité : on ne
         // lui ajoute pas celle-ci.
-        return numerique.Any(c => char.IsLetter(c) || c == '%') ? numerique : numerique + " " + unite_;
+        return numerique.Any(c => char.IsLetter(c) || c == '%') ? numerique : numerique + " " + unitePropre;
     }
 
     /// <summary>

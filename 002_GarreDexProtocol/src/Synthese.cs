@@ -71,8 +71,8 @@ public static class SyntheseActivite
         var specialite = SpecialiteQuiPese(activite);
         if (specialite is not null) conclusions.Add(specialite);
 
-        var paysage = ProduitQuiPese(activite);
-        if (paysage is not null) conclusions.Add(paysage);
+        var produit = ProduitQuiPese(activite);
+        if (produit is not null) conclusions.Add(produit);
 
         var cherPeuServi = ProduitRareEtLourd(activite);
         if (cherPeuServi is not null) conclusions.Add(cherPeuServi);
@@ -288,7 +288,7 @@ public static class SyntheseActivite
         if (m.LignesParOrdonnance <= 0m) return null;
         // The average value per line is appended only when the activity totals are present and
         // positive, which also keeps the division off zero.
-        var pris = activite is not null && activite.ToutesDelivrances > 0
+        var valeurLigne = activite is not null && activite.ToutesDelivrances > 0
                    && activite.ToutMontantServi > 0m
             ? $" Chaque ligne servie pèse en moyenne " +
               $"{Formats.DinarsRonds(activite.ToutMontantServi / activite.ToutesDelivrances)}."
@@ -299,7 +299,7 @@ public static class SyntheseActivite
         return new Conclusion(
             "Une ordonnance, c'est " + Accord.Nom(lignes, "ligne"),
             $"{Formats.Nombre(m.LignesParOrdonnance, 1)} {Accord.Mot(m.LignesParOrdonnance, "ligne")} en " +
-            $"moyenne par ordonnance{Depuis(m)}.{pris}",
+            $"moyenne par ordonnance{Depuis(m)}.{valeurLigne}",
             null,
             "M3OnSurfaceVariant",
             "ordonnances");
@@ -358,12 +358,12 @@ public static class SyntheseActivite
     /// </summary>
     public static Conclusion ProduitQuiPese(Activite activite)
     {
-        var ressort = activite?.TopMedicamentsParMontant;
-        if (ressort is null || ressort.Count <= 0) return null;
+        var parMontant = activite?.TopMedicamentsParMontant;
+        if (parMontant is null || parMontant.Count <= 0) return null;
         var parNombre = activite.TopMedicaments;
         if (parNombre is null || parNombre.Count <= 0) return null;
 
-        var riche = ressort[0];
+        var riche = parMontant[0];
         var frequent = parNombre[0];
         // If one product leads both rankings there is no contrast. MemeProduit falls back to the
         // label when either identifier is missing.
@@ -407,17 +407,17 @@ public static class SyntheseActivite
     /// </summary>
     public static Conclusion ProduitRareEtLourd(Activite activite)
     {
-        var ressort = activite?.TopMedicamentsParMontant;
+        var parMontant = activite?.TopMedicamentsParMontant;
         // At least two value-ranked entries are needed, because the first one is skipped below and
         // so the overall value leader is never chosen here.
-        if (ressort is null || ressort.Count <= 1) return null;
+        if (parMontant is null || parMontant.Count <= 1) return null;
         var parNombre = activite.TopMedicaments;
         if (parNombre is null || parNombre.Count <= 0) return null;
 
         // Premier du classement en chiffre absent des quinze plus servis ET d'un
         // prix qui peut se dire. Une ligne sans boîte ne donne pas de prix à la boîte
         // et ne doit ni fonder la conclusion ni servir de référence.
-        var riche = ressort.Skip(1).FirstOrDefault(l => l.Nombre > 0
+        var riche = parMontant.Skip(1).FirstOrDefault(l => l.Nombre > 0
             && !parNombre.Any(n => MemeProduit(n, l)));
         // Null when no value-ranked product after the first is both sold at least once and absent
         // from the count ranking.
@@ -436,11 +436,11 @@ public static class SyntheseActivite
         // Takes the element at index Count / 2 of the sorted prices. With 15 prices it is the
         // eighth; with 4 prices it is the third smallest, so an even count takes the upper of the
         // two middle values.
-        var medianeDouze = prix[prix.Count / 2];
+        var mediane = prix[prix.Count / 2];
         // The product must cost at least EcartPrixNotable times that reference per box: 900
         // against 300 gives 3, so the conclusion is shown; 500 against 300 gives about 1.7, so it
         // is not.
-        if (medianeDouze <= 0m || prixRiche / medianeDouze < EcartPrixNotable) return null;
+        if (mediane <= 0m || prixRiche / mediane < EcartPrixNotable) return null;
 
         return new Conclusion(
             "Quelques boîtes font beaucoup d'argent",
@@ -448,7 +448,7 @@ public static class SyntheseActivite
             $"{Accord.Nom(riche.Nombre, "délivrance")} — et pèse pourtant " +
             $"{Formats.DinarsRonds(riche.Montant)} de valeur servie, soit " +
             $"{Formats.DinarsRonds(prixRiche)} la boîte, contre " +
-            $"{Formats.DinarsRonds(medianeDouze)} pour la médiane des quinze plus servis.",
+            $"{Formats.DinarsRonds(mediane)} pour la médiane des quinze plus servis.",
             "Un produit de ce prix n'est pas un produit qu'on dépanne : l'avoir ou ne pas l'avoir " +
             "se voit dans le chiffre du mois.",
             "M3Avertissement",
@@ -552,8 +552,8 @@ public static class SyntheseAlertes
 
         // The family label comes from TextesAlertes. An unknown or empty label drops the
         // conclusion rather than printing a blank.
-        var toutes = TextesAlertes.Famille(dominante.Key);
-        if (toutes is null || toutes.Length <= 0) return null;
+        var famille = TextesAlertes.Famille(dominante.Key);
+        if (famille is null || famille.Length <= 0) return null;
 
         // The icon key becomes the last Conclusion argument, with the generic key replaced by
         // attente. The detail is the text from OuAgir, which is null for families no screen
@@ -562,7 +562,7 @@ public static class SyntheseAlertes
         return new Conclusion(
             "Ce n'est qu'un seul sujet",
             $"Sur vos {Accord.Nom(alertes.Count, "alerte")}, " +
-            $"{dominante.Count()} {Accord.Mot(dominante.Count(), "est", "sont")} des {toutes} — {Part(part)}. " +
+            $"{dominante.Count()} {Accord.Mot(dominante.Count(), "est", "sont")} des {famille} — {Part(part)}. " +
             "Les traiter, c'est traiter presque toute la liste.",
             OuAgir(dominante.Key),
             "M3Avertissement",

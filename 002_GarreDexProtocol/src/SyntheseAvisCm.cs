@@ -160,24 +160,24 @@ public static class SyntheseAvisCm
 
         foreach (var mot in Mots(motif))
         {
-            LigneAvisCm? autre = null;
-            int pour = 0;
+            LigneAvisCm? designee = null;
+            int nombre = 0;
             for (int i = 0; i < lignes.Count; i++)
             {
                 // This is a substring test, so a reason word may sit inside a longer word of the
                 // designation: AMOX matches AMOXICILLINE.
                 if (!normalisees[i].Contains(mot, StringComparison.Ordinal)) continue;
-                autre = lignes[i];
-                pour++;
+                designee = lignes[i];
+                nombre++;
             }
             // A word found in no line, or in two or more, neither names nor vetoes anything and is
             // skipped.
-            if (pour != 1) continue; // aucune ligne, ou plusieurs
+            if (nombre != 1) continue; // aucune ligne, ou plusieurs
             // Two words that each single out a different line make the reason ambiguous, so the
             // whole search gives up. For example, "AMOXICILLINE et PARACETAMOL" returns null when
             // each word matches its own line.
-            if (trouvee is not null && !ReferenceEquals(trouvee, autre)) return null;
-            trouvee = autre;
+            if (trouvee is not null && !ReferenceEquals(trouvee, designee)) return null;
+            trouvee = designee;
         }
         return trouvee;
     }

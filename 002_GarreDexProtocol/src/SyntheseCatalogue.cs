@@ -122,14 +122,14 @@ public static class SyntheseCatalogue
     }
 
     /// <summary>Les noms, s'ils tiennent sur la conclusion ; sinon on y renvoie à l'affichage.</summary>
-    private static string Lesquelles(IReadOnlyList<MedicamentResume> sansTr, int total)
+    private static string Lesquelles(IReadOnlyList<MedicamentResume> sansTarif, int total)
     {
         // When every presentation lacks a tariff the sentence already says so, and no names are
         // added. Up to three names are listed, and more are referred to the list's highlighting.
         // Example: 6 entries with 2 untariffed give " : A, B".
-        if (sansTr.Count == total) return string.Empty;
-        return sansTr.Count <= 3
-            ? " : " + string.Join(", ", sansTr.Select(m => m.Designation))
+        if (sansTarif.Count == total) return string.Empty;
+        return sansTarif.Count <= 3
+            ? " : " + string.Join(", ", sansTarif.Select(m => m.Designation))
             : ", signalées en orange dans la liste";
     }
 }

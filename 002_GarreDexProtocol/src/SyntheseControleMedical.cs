@@ -164,19 +164,19 @@ public static class SyntheseControleMedical {
     public static Conclusion? Convocations(JournalCm j)
     {
         // Exact, case-sensitive match on the decision text.
-        int quand = j.Avis.Count(a => a.Decision == "Convocation");
-        if (quand == 0)
+        int convoques = j.Avis.Count(a => a.Decision == "Convocation");
+        if (convoques == 0)
         {
             return null;
         }
 
         int total = j.Avis.Count;
-        // total is at least quand here, so the zero branch is only a guard. Example: 2 summonses
+        // total is at least convoques here, so the zero branch is only a guard. Example: 2 summonses
         // among 8 opinions give 25 %.
-        decimal part = total > 0 ? 100m * quand / total : 0m;
+        decimal part = total > 0 ? 100m * convoques / total : 0m;
 
         return new Conclusion(
-            quand == 1 ? "Un assuré est convoqué" : $"{quand} assurés sont convoqués",
+            convoques == 1 ? "Un assuré est convoqué" : $"{convoques} assurés sont convoqués",
             $"{GarreDex.Protocol.Presentation.Formats.Nombre(part, 1)} % des avis rendus sont une convocation : " +
             "la caisse demande à voir l'assuré avant de décider.",
             "Tant qu'il ne s'y rend pas, l'ordonnance reste bloquée et vous avez déjà " +

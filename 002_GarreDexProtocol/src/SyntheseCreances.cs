@@ -173,15 +173,15 @@ public static class SyntheseCreances
     {
         // The base is the slips that received some payment; slips with MontantPaye null or zero
         // are not counted here.
-        var rejetees = c.Bordereaux.Where(b => b.MontantPaye is > 0m).ToList();
-        if (rejetees.Count == 0)
+        var reglees = c.Bordereaux.Where(b => b.MontantPaye is > 0m).ToList();
+        if (reglees.Count == 0)
         {
             return null;
         }
 
-        decimal demande = rejetees.Sum(b => b.Du);
+        decimal demande = reglees.Sum(b => b.Du);
         // A missing Rejet counts as zero.
-        decimal rejetee = rejetees.Sum(b => b.Rejet ?? 0m);
+        decimal rejetee = reglees.Sum(b => b.Rejet ?? 0m);
         // If either sum is zero or below, there is no sentence, which also keeps the division
         // below from dividing by zero.
         if (rejetee <= 0m || demande <= 0m)
@@ -197,7 +197,7 @@ public static class SyntheseCreances
 
         return new Conclusion(
             notable ? "Une part de ce que vous facturez ne revient pas" : "Vos rejets restent marginaux",
-            $"Sur {Accord.Nom(rejetees.Count, "bordereau", "bordereaux")} {Accord.Mot(rejetees.Count, "réglé")}, la CNAS a payé " +
+            $"Sur {Accord.Nom(reglees.Count, "bordereau", "bordereaux")} {Accord.Mot(reglees.Count, "réglé")}, la CNAS a payé " +
             $"{Formats.DinarsRonds(rejetee)} de moins que l'attendu, soit " +
             $"{Formats.Nombre(part, 1)} % de ce qui lui était facturé.",
             notable

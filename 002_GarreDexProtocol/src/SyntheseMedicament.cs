@@ -100,14 +100,14 @@ public static class SyntheseMedicament
         // equivalents, and the second is of all equivalents.
         var ouvrant = ouvrantLaMajoration[0];
 
-        static string fmt(decimal d) => GarreDex.Protocol.Presentation.Formats.Dinars(d);
+        static string Dinars(decimal d) => GarreDex.Protocol.Presentation.Formats.Dinars(d);
 
         var titre = "Un équivalent garde votre majoration";
         return new Conclusion(
             titre,
             $"Celui-ci n'a pas de tarif de référence, mais {ouvrantLaMajoration.Count} de " +
             $"ses {GarreDex.Protocol.Presentation.Accord.Nom(fiche.Equivalents.Count, "équivalent")} {GarreDex.Protocol.Presentation.Accord.Mot(ouvrantLaMajoration.Count, "en a", "en ont")} un. " +
-            $"Le moins cher : {ouvrant.Designation} ({fmt(ouvrant.TarifRef!.Value)}).",
+            $"Le moins cher : {ouvrant.Designation} ({Dinars(ouvrant.TarifRef!.Value)}).",
             "Servir l'un d'eux garde l'enveloppe de majoration Type 2 de l'ordonnance entière. La liste est juste en dessous, avec le tarif de chacun.",
             "M3Avertissement",
             "paiement");
@@ -132,11 +132,11 @@ public static class SyntheseMedicament
 
         string codes = string.Join(", ", homonymes.Select(h => h.NumEnr));
         // This sentence opens the body; the conclusion's title stays fixed.
-        string titre = homonymes.Count == 1
+        string ouverture = homonymes.Count == 1
             ? $"Une autre fiche porte exactement ce libellé : le code {codes}."
             : $"{homonymes.Count} autres fiches portent exactement ce libellé : {codes}.";
 
-        string apavoir = titre + " CHIFA choisit le médicament par son LIBELLÉ et " +
+        string corps = ouverture + " CHIFA choisit le médicament par son LIBELLÉ et " +
                          "valide le premier de la liste : la ligne peut partir sous " +
                          $"l'un d'eux plutôt que sous {actuel.NumEnr}.";
 
@@ -148,18 +148,18 @@ public static class SyntheseMedicament
 
         if (pasRemboursables.Count > 0)
         {
-            apavoir += " Et " + string.Join(", ", pasRemboursables.Select(h => h.NumEnr)) +
+            corps += " Et " + string.Join(", ", pasRemboursables.Select(h => h.NumEnr)) +
                        " n'est pas remboursable.";
         }
         else if (pasDeTarif.Count > 0 && CatalogueChifa.ATarifRef(actuel.TarifRef))
         {
-            apavoir += " Et " + string.Join(", ", pasDeTarif.Select(h => h.NumEnr)) +
+            corps += " Et " + string.Join(", ", pasDeTarif.Select(h => h.NumEnr)) +
                        " n'a pas de tarif de référence, là où celui-ci en a un.";
         }
 
         return new Conclusion(
             "Deux fiches pour un seul libellé",
-            apavoir,
+            corps,
             "Après la vente, le code retenu se lit sur la facture : c'est LUI qui " +
             "sera remboursé, pas celui qu'on a choisi à l'écran.",
             "M3Avertissement",

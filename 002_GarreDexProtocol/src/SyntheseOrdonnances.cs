@@ -103,12 +103,12 @@ public static class SyntheseOrdonnances
             return null;
 
         var totalDu = factures.Sum(f => f.Du);
-        var totalCnas = factures.Sum(f => f.TicketModerateur);
+        var totalComptoir = factures.Sum(f => f.TicketModerateur);
 
         var titre = $"Ces {factures.Count} ordonnances couvrent {Significations.Duree(jours)}";
         var detail = $"Du {Formats.Jour(premiere)} au {Formats.Jour(derniere)}. Elles portent "
                    + $"{Formats.DinarsRonds(totalDu)} à la charge de la CNAS et "
-                   + $"{Formats.DinarsRonds(totalCnas)} payés au comptoir.";
+                   + $"{Formats.DinarsRonds(totalComptoir)} payés au comptoir.";
 
         // The third argument is the truncation caveat from Plafond, which is null when the list is
         // complete.
@@ -143,17 +143,17 @@ public static class SyntheseOrdonnances
         var personnes = archives
             .Select(f => f.RangAd)
             .Where(r => !string.IsNullOrEmpty(r))
-            .Distinct(StringComparer.Ordinal!)
+            .Distinct(StringComparer.Ordinal)
             .Count();
         var totalDu = archives.Sum(f => f.Du);
-        var totalCnas = archives.Sum(f => f.TicketModerateur);
-        var premiere = archives
+        var totalComptoir = archives.Sum(f => f.TicketModerateur);
+        var dates = archives
             .Where(f => f.DateFact is not null)
             .Select(f => f.DateFact!.Value)
             .ToList();
         // With no dated invoice, the start-date clause is dropped from the detail.
-        var depuis = premiere.Count > 0
-            ? $" Depuis le {Formats.Jour(premiere.Min())},"
+        var depuis = dates.Count > 0
+            ? $" Depuis le {Formats.Jour(dates.Min())},"
             : string.Empty;
 
         var qui = personnes > 1
@@ -161,7 +161,7 @@ public static class SyntheseOrdonnances
             : $"Toutes portent l'assuré {nss}.";
         return new Conclusion($"{archives.Count} ordonnances, une seule famille",
             $"{qui}{depuis} elles portent {Formats.DinarsRonds(totalDu)} à la charge de la "
-            + $"CNAS et {Formats.DinarsRonds(totalCnas)} payés au comptoir.",
+            + $"CNAS et {Formats.DinarsRonds(totalComptoir)} payés au comptoir.",
             Plafond(journal!),
             "M3OnSurfaceVariant",
             "patients");

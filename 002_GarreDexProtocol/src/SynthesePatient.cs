@@ -120,10 +120,10 @@ public static class SynthesePatient
         if (retard < 0)
             return null;
 
-        var depuis = passages.Count;
+        var nombre = passages.Count;
         var detailRythme = PeutEtreTronque(fiche)
-            ? $"ses {depuis} derniers passages"
-            : $"ses {depuis} passages";
+            ? $"ses {nombre} derniers passages"
+            : $"ses {nombre} passages";
         var detail = $"Sur {detailRythme}, du {Formats.Jour(passages[passages.Count - 1])} "
                    + $"au {Formats.Jour(dernier)}, "
                    + $"il revient le plus souvent tous les {mediane} jours. "
