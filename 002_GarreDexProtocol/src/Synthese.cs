@@ -124,7 +124,7 @@ public static class SyntheseActivite
         // 100 = 30 %, shown as a rise. 110 against 100 gives 10 %, which is under 15, so the
         // method returns null.
         var pct = (decimal)(nbRecent - nbAvant) / nbAvant * 100m;
-        if (Math.Abs(pct) < 15m) return null;
+        if (Math.Abs(pct) < VariationNotable) return null;
 
         var enHausse = pct > 0;
         var fenetreRecente = Fenetre(recent);
@@ -176,7 +176,7 @@ public static class SyntheseActivite
             MidpointRounding.AwayFromZero);
         // When 60 % or more came only once, the conclusion switches to the warning style, and the
         // detail adds the patients who have not come back.
-        var peuSontReparti = m.PartPatientsUneFois >= 60m;
+        var peuSontReparti = m.PartPatientsUneFois >= PassageEleve;
         return new Conclusion(
             "Votre activité tient à peu de monde",
             $"{Accord.Nom(m.PatientsServis, "bénéficiaire")} {Accord.Mot(m.PatientsServis, "servi")}{Depuis(m)}. " +

@@ -43,7 +43,7 @@ public static class SynthesePatient
     /// plus anciens peuvent alors manquer.
     /// </summary>
     public static bool PeutEtreTronque(FichePatient? fiche)
-        => fiche is not null && fiche.Historique.Count >= 200;
+        => fiche is not null && fiche.Historique.Count >= PlafondsHistorique.LignesPatient;
 
     public static IReadOnlyList<Conclusion> Construire(FichePatient? fiche, DateOnly aujourdhui)
     {

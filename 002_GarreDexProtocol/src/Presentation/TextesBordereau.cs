@@ -23,7 +23,7 @@ public static class TextesBordereau
 
         // The partial-payment text needs at least one centime unreimbursed and a known Paye. A
         // null Paye falls through to plain "Payée".
-        if (ligne.NonRembourse >= 0.01m && ligne.Paye is decimal paye)
+        if (ligne.NonRembourse >= SyntheseBordereau.CentimeUtile && ligne.Paye is decimal paye)
             return new TexteColore($"Payée {Formats.Dinars(paye)} — {Formats.Dinars(ligne.NonRembourse)} non remboursés", ClesCouleurs.Bon);
 
         return new TexteColore("Payée", ClesCouleurs.Bon);
