@@ -8,7 +8,7 @@ namespace GarreDex.Protocol;
 /// Le colis d'un message sur le désert.
 ///
 /// ├───── Les colonnes d'adressage, lisibles, qui guident le tri : l'officine
-/// │      est un routage, pas un nom ; l'appareil dit « ici », le corrélC dit
+/// │      est un routage, pas un nom ; l'appareil dit « ici », la corrélation dit
 /// │      « pour laquelle » ; le sens dit le rang dans l'exploitation
 /// │      (requête ou réponse).
 /// └───── Le payload, chiffré dans la forme de l'Abri `A.si/1` :
