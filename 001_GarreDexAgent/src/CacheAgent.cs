@@ -19,7 +19,7 @@ namespace GarreDex.Agent;
 /// <para>
 /// Même base que la portail, mais avec la table des appareils en plus : l'agent est celui
 /// qui tient l'autorisation d'envoyer des lignes, donc la liste de ceux qui l'ont reçue
-/// doit lui survivre (Section 6.4 du protocole).
+/// doit lui survivre.
 /// </para>
 /// </summary>
 public sealed class CacheAgent

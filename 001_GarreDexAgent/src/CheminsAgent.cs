@@ -9,7 +9,7 @@ namespace GarreDex.Agent;
 /// <summary>
 /// Où l'agent range ses fichiers sur un poste.
 /// <para>
-/// Meilleur effort (Section 11, étape 6), pas une protection de haut niveau : l'agent s'exécute
+/// Meilleur effort, pas une protection de haut niveau : l'agent s'exécute
 /// au rang SYSTEM et peut toujours relire un secret qu'il a mis quelque part.
 /// </para>
 /// </summary>
@@ -47,7 +47,7 @@ public static class CheminsAgent
     public static string Annuaire => Path.Combine(Secure, "annuaire.db");
 
     /// <summary>
-    /// Crée les dossiers et verrouille les ACL de la racine et de <c>secure</c> (Section 11, étape 6).
+    /// Crée les dossiers et verrouille les ACL de la racine et de <c>secure</c>.
     /// Les coutures de test se passent du verrou.
     /// </summary>
     public static void Assurer()

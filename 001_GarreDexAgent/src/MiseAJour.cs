@@ -17,7 +17,7 @@ using Microsoft.Extensions.Logging;
 namespace GarreDex.Agent;
 
 /// <summary>
-/// Mise à jour automatique de l’Agent (tâche n° 018).
+/// Mise à jour automatique de l’Agent.
 /// <para>
 /// Un manifeste décrit le dernier installeur ; il est signé par une clé <b>ECDSA P-256</b>
 /// dont la partie publique est figée <b>dans l’exécutable</b>. L’installeur est ensuite
@@ -48,7 +48,7 @@ public static partial class FormatMiseAJour
     /// equality, and a null product is rejected.
     /// </summary>
     public const string Produit = "GarreDex.Agent";
-    // Domaine de séparation de la signature (tâche 038) : interdit de réutiliser une intention
+    // Domaine de séparation de la signature : interdit de réutiliser une intention
     // signée par ce produit pour une autre, et inversement.
     private const string Domaine = "SCO-AGENT-MAJ-1\n";
     public const string NomManifeste = "mise-a-jour.json";
@@ -128,7 +128,7 @@ public static partial class FormatMiseAJour
         if (m.Produit != Produit)
         { raison = $"produit inattendu : {m.Produit}"; return null; }
 
-        // La version sert à nommer le fichier : on n’accepte que la forme d’un numéro officiel (§12).
+        // La version sert à nommer le fichier : on n’accepte que la forme d’un numéro officiel.
         if (m.Version == null || !FormeVersion().IsMatch(m.Version))
         { raison = $"version mal formée : {m.Version}"; return null; }
 
@@ -231,7 +231,7 @@ public static partial class FormatMiseAJour
 public sealed record EtatMiseAJour(string Version, int Tentatives, DateTimeOffset DerniereTentative, string Resultat);
 
 /// <summary>
-/// Le miroir local de la liste noire OCC (spec 008, tâches 016-017).
+/// Le miroir local de la liste noire OCC.
 /// </summary>
 public sealed class MiroirListeNoire
 {
