@@ -213,11 +213,11 @@ public sealed class AnnuaireTelephones
         {
             // An unreadable date becomes MinValue. In a merge, any imported row with a real date
             // then replaces such a local row.
-            var le = DateTimeOffset.TryParse(lecteur.GetString(3), null,
+            var majLe = DateTimeOffset.TryParse(lecteur.GetString(3), null,
                     DateTimeStyles.RoundtripKind, out var l)
                 ? l : DateTimeOffset.MinValue;
             res.Add(new LigneAnnuaire(lecteur.GetString(0), lecteur.GetString(1),
-                lecteur.GetString(2), le));
+                lecteur.GetString(2), majLe));
         }
         return res;
     }
@@ -243,7 +243,7 @@ public sealed class AnnuaireTelephones
         using var lien = Ouvrir();
         // All imported rows are written in one transaction. If an exception occurs before Commit,
         // disposal rolls the transaction back, so none of them are kept.
-        using var trn = lien.BeginTransaction();
+        using var transaction = lien.BeginTransaction();
 
         foreach (var l in importe)
         {
@@ -261,7 +261,7 @@ public sealed class AnnuaireTelephones
                 continue;
 
             using var cmd = lien.CreateCommand();
-            cmd.Transaction = trn;
+            cmd.Transaction = transaction;
             cmd.CommandText =
                 """
                 insert into telephone (num_assure, rang_ad, numero, maj_le)
@@ -281,7 +281,7 @@ public sealed class AnnuaireTelephones
         }
 
         // Commits even when nothing was written.
-        trn.Commit();
+        transaction.Commit();
         return n;
     }
 

@@ -90,7 +90,7 @@ public sealed partial class LecteurChifa
             var cle = BeneficiaireChifa.Cle(Texte(lecteur, 0), Texte(lecteur, 1));
             // PostgreSQL returns count(*) as bigint, so it is read with GetInt64 and then narrowed
             // to int.
-            activite[cle] = ((int)lecteur.GetInt64(2), Nullable_(lecteur, 3));
+            activite[cle] = ((int)lecteur.GetInt64(2), DateOuNull(lecteur, 3));
         }
         return activite;
     }
@@ -152,7 +152,7 @@ public sealed partial class LecteurChifa
         await using var lecteur = await commande.ExecuteReaderAsync(jeton).ConfigureAwait(false);
         while (await lecteur.ReadAsync(jeton).ConfigureAwait(false))
         {
-            var date = DatesChifa.ReelleJour(Nullable_(lecteur, 1));
+            var date = DatesChifa.ReelleJour(DateOuNull(lecteur, 1));
             // A null treatment length becomes 0 days. A fractional decimal is truncated by the int
             // cast, so 7.9 becomes 7.
             var jours = lecteur.IsDBNull(4) ? 0 : (int)lecteur.GetDecimal(4);

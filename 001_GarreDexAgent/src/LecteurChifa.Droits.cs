@@ -67,7 +67,7 @@ public sealed partial class LecteurChifa
         await using (var reader = await cmd.ExecuteReaderAsync(jeton).ConfigureAwait(false))
             if (await reader.ReadAsync(jeton).ConfigureAwait(false))
             {
-                var finSurveillee = DatesChifa.ReelleJour(Nullable_(reader, 0));
+                var finSurveillee = DatesChifa.ReelleJour(DateOuNull(reader, 0));
                 var naissance = AgeBeneficiaire.Lire(Texte(reader, 7), aujourdhui);
                 // Days left are the end date's day number minus today's: an end on 10 March read
                 // on 1 March gives 9, and a past end gives a negative count. A null end date gives
@@ -78,7 +78,7 @@ public sealed partial class LecteurChifa
                     !reader.IsDBNull(1) && reader.GetBoolean(1),
                     !reader.IsDBNull(2) && reader.GetBoolean(2),
                     Texte(reader, 3),
-                    DatesChifa.ReelleJour(Nullable_(reader, 4)), // date_fin_mut
+                    DatesChifa.ReelleJour(DateOuNull(reader, 4)), // date_fin_mut
                     Texte(reader, 5), // code_mut
                     false, // mutualiste signalé radié : alimenté plus bas
                     Entier(reader, 6), // taux

@@ -39,12 +39,12 @@ public sealed partial class LecteurChifa
             // by column name ignore case.
             var dates = new Dictionary<string, DateTime?>(StringComparer.OrdinalIgnoreCase)
             {
-                ["date_medicament"] = Nullable_(lecteur, 6),
-                ["date_tarif"] = Nullable_(lecteur, 7),
-                ["date_liste_noire"] = Nullable_(lecteur, 8),
-                ["date_liste_mc"] = Nullable_(lecteur, 9),
-                ["date_mut_radie"] = Nullable_(lecteur, 10),
-                ["date_specialite"] = Nullable_(lecteur, 11),
+                ["date_medicament"] = DateOuNull(lecteur, 6),
+                ["date_tarif"] = DateOuNull(lecteur, 7),
+                ["date_liste_noire"] = DateOuNull(lecteur, 8),
+                ["date_liste_mc"] = DateOuNull(lecteur, 9),
+                ["date_mut_radie"] = DateOuNull(lecteur, 10),
+                ["date_specialite"] = DateOuNull(lecteur, 11),
             };
             var fraicheurs = FraicheurListes.Descripteurs
                 .Select(descripteur => FraicheurDe(descripteur, dates, aujourdhui))

@@ -54,7 +54,7 @@ public sealed partial class LecteurChifa
                 // dropped.
                 resumes.Add(new FactureResume(
                     Texte(lecteur, 0) ?? "?",
-                    Nullable_(lecteur, 1) is { } d ? DateOnly.FromDateTime(d) : null,
+                    DateOuNull(lecteur, 1) is { } d ? DateOnly.FromDateTime(d) : null,
                     Texte(lecteur, 2), Texte(lecteur, 3), null, Texte(lecteur, 4),
                     lecteur.GetDecimal(5), lecteur.GetDecimal(6)));
             }
@@ -131,7 +131,7 @@ public sealed partial class LecteurChifa
                 // three amount parts are kept separate here, unlike in the journal.
                 entete = new FactureChifa(
                     Texte(lecteur, 0) ?? "?",
-                    Nullable_(lecteur, 1) is { } d ? DateOnly.FromDateTime(d) : null,
+                    DateOuNull(lecteur, 1) is { } d ? DateOnly.FromDateTime(d) : null,
                     Texte(lecteur, 2), Texte(lecteur, 3), Texte(lecteur, 4),
                     lecteur.GetDecimal(5), lecteur.GetDecimal(6), lecteur.GetDecimal(7), lecteur.GetDecimal(8),
                     []);
@@ -163,7 +163,7 @@ public sealed partial class LecteurChifa
                 lignes.Add(new LigneFactureChifa(
                     Texte(lecteur, 0) ?? "?",
                     MedicamentChifa.Composer(Texte(lecteur, 7), Texte(lecteur, 8), Texte(lecteur, 9), Texte(lecteur, 11), Texte(lecteur, 10)) is { Length: > 0 } designation ? designation : "Médicament inconnu du catalogue",
-                    Decimal_(lecteur, 1), Decimal_(lecteur, 2), Decimal_(lecteur, 3), Decimal_(lecteur, 4), Decimal_(lecteur, 5), !lecteur.IsDBNull(6) && lecteur.GetBoolean(6)));
+                    DecimalOuZero(lecteur, 1), DecimalOuZero(lecteur, 2), DecimalOuZero(lecteur, 3), DecimalOuZero(lecteur, 4), DecimalOuZero(lecteur, 5), !lecteur.IsDBNull(6) && lecteur.GetBoolean(6)));
             }
         }
         return entete with { Lignes = lignes };
@@ -285,8 +285,8 @@ public sealed partial class LecteurChifa
                 lignes.Add(new LigneAvisCm(
                     Texte(lecteur, 0) ?? "?",
                     MedicamentChifa.Composer(Texte(lecteur, 7), Texte(lecteur, 8), Texte(lecteur, 9), Texte(lecteur, 11), Texte(lecteur, 10)) is { Length: > 0 } d ? d : "Médicament inconnu du catalogue",
-                    Decimal_(lecteur, 1), Decimal_(lecteur, 2), Decimal_(lecteur, 3), Decimal_(lecteur, 4),
-                    Decimal_(lecteur, 5), Texte(lecteur, 6)));
+                    DecimalOuZero(lecteur, 1), DecimalOuZero(lecteur, 2), DecimalOuZero(lecteur, 3), DecimalOuZero(lecteur, 4),
+                    DecimalOuZero(lecteur, 5), Texte(lecteur, 6)));
             }
         }
 
@@ -316,8 +316,8 @@ public sealed partial class LecteurChifa
     /// </summary>
     private static AvisCmResume LireResume(NpgsqlDataReader ligne) => new(
         Texte(ligne, 0) ?? "?",
-        Nullable_(ligne, 1) is { } d1 ? DateOnly.FromDateTime(d1) : null,
-        Nullable_(ligne, 2) is { } d2 ? DateOnly.FromDateTime(d2) : null,
+        DateOuNull(ligne, 1) is { } d1 ? DateOnly.FromDateTime(d1) : null,
+        DateOuNull(ligne, 2) is { } d2 ? DateOnly.FromDateTime(d2) : null,
         Texte(ligne, 3),
         DecisionControleMedical.Depuis(Entier(ligne, 4)).ToString(),
         Texte(ligne, 5), Texte(ligne, 6), Texte(ligne, 7),
@@ -327,7 +327,7 @@ public sealed partial class LecteurChifa
     /// <summary>
     /// A null value and a real zero both come back as 0.
     /// </summary>
-    private static decimal Decimal_(IDataRecord ligne, int i) =>
+    private static decimal DecimalOuZero(IDataRecord ligne, int i) =>
         ligne.IsDBNull(i) ? 0 : ligne.GetDecimal(i);
 
     /// <summary>Nombre et âge des demandes de contrôle médical laissées sans réponse.</summary>
@@ -342,7 +342,7 @@ public sealed partial class LecteurChifa
         var nombre = (int)lecteur.GetInt64(0);
         // The age of the oldest pending request is measured from the invoice date against the day
         // passed in.
-        return (nombre, DatesChifa.AgeJours(Nullable_(lecteur, 1), aujourdhui));
+        return (nombre, DatesChifa.AgeJours(DateOuNull(lecteur, 1), aujourdhui));
     }
 
     public async Task<int> DroitsQuiExpirentAsync(int fenetreJours, CancellationToken jeton)
@@ -379,7 +379,7 @@ public sealed partial class LecteurChifa
         var liste = new List<RuptureSignalee>();
         await using var lecteur = await commande.ExecuteReaderAsync(jeton).ConfigureAwait(false);
         while (await lecteur.ReadAsync(jeton).ConfigureAwait(false))
-            liste.Add(new RuptureSignalee(Texte(lecteur, 0) ?? "?", Nullable_(lecteur, 1)));
+            liste.Add(new RuptureSignalee(Texte(lecteur, 0) ?? "?", DateOuNull(lecteur, 1)));
         return liste;
     }
 }

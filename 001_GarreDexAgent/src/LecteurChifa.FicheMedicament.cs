@@ -71,7 +71,7 @@ public sealed partial class LecteurChifa
                 c.Parameters.AddWithValue("condit", (object)condition ?? DBNull.Value);
             }).ConfigureAwait(false);
         // Without a DCI code the generic list is empty and no query runs.
-        var dc = codeDci == null
+        var equivalents = codeDci == null
             ? new List<MedicamentResume>()
             : await VoisinsAsync(connexion, "where m.num_enr <> @n and m.code_dci = @dci\n" +
                 "  and coalesce(m.dosage, '') = coalesce(@dosage, '')\n  and coalesce(m.code_forme, '') = coalesce(@forme, '')", jeton,
@@ -84,16 +84,16 @@ public sealed partial class LecteurChifa
                 }).ConfigureAwait(false);
 
         bool demuni;
-        await using (var retrait = new NpgsqlCommand("select 1 from medic_demuni where code = @n limit 1", connexion))
+        await using (var commandeDemuni = new NpgsqlCommand("select 1 from medic_demuni where code = @n limit 1", connexion))
         {
-            retrait.Parameters.AddWithValue("n", code);
+            commandeDemuni.Parameters.AddWithValue("n", code);
             // ExecuteScalar returns null when there is no row, so any matching row means the drug
             // is listed.
-            demuni = await retrait.ExecuteScalarAsync(jeton).ConfigureAwait(false) != null;
+            demuni = await commandeDemuni.ExecuteScalarAsync(jeton).ConfigureAwait(false) != null;
         }
 
         int passages;
-        DateOnly? dernierePassage;
+        DateOnly? dernierPassage;
         await using (var stats = new NpgsqlCommand(
             "select count(*), max(f.date_fact)\n" +
             "  from detail_fact d\n  join facture f on f.num_fact = d.num_fact\n where d.num_enr = @n", connexion))
@@ -105,12 +105,12 @@ public sealed partial class LecteurChifa
                 // In PostgreSQL count(*) is a bigint, which is why it is read as Int64 and then
                 // narrowed. With no billing lines it gives 0, and max gives null.
                 passages = (int)r.GetInt64(0);
-                dernierePassage = DatesChifa.ReelleJour(Nullable_(r, 1));
+                dernierPassage = DatesChifa.ReelleJour(DateOuNull(r, 1));
             }
             else
             {
                 passages = 0;
-                dernierePassage = null;
+                dernierPassage = null;
             }
         }
 
@@ -122,7 +122,7 @@ public sealed partial class LecteurChifa
             || CatalogueChifa.PorteUnPointDInterrogation(resume.Dci))
             avertissements.Add("Le catalogue CNAS porte un « ? » à la place d'une lettre accentuée sur cette fiche.");
 
-        return new FicheMedicament(resume, labo, formeLib, condition, observation, demuni, passages, dernierePassage, voisins, dc,
+        return new FicheMedicament(resume, labo, formeLib, condition, observation, demuni, passages, dernierPassage, voisins, equivalents,
             avertissements.Count > 0 ? string.Join(" ", avertissements) : null);
     }
 }

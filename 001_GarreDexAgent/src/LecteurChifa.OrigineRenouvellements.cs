@@ -52,7 +52,7 @@ public sealed partial class LecteurChifa
                 // count(*) is bigint in PostgreSQL, hence GetInt64. The aggregate always yields
                 // one row, and min() is null when nothing matches, so depuis then stays null.
                 ordonnancesTotal = lecteur.IsDBNull(0) ? 0 : (int)lecteur.GetInt64(0);
-                var premiere = Nullable_(lecteur, 1);
+                var premiere = DateOuNull(lecteur, 1);
                 if (premiere is not null)
                 {
                     depuis = DateOnly.FromDateTime(premiere.Value);
@@ -99,7 +99,7 @@ public sealed partial class LecteurChifa
                 // The SQL makes patient counts distinct per spelling, so adding them counts a
                 // patient once for each spelling they appear under.
                 groupe.Patients += lecteur.IsDBNull(2) ? 0 : (int)lecteur.GetInt64(2);
-                var servi = Decimal_(lecteur, 3);
+                var servi = DecimalOuZero(lecteur, 3);
                 groupe.Servi += servi;
                 serviNomme += servi;
             }
@@ -173,7 +173,7 @@ public sealed partial class LecteurChifa
             {
                 continue;
             }
-            var origine = Nullable_(lecteur, 3);
+            var origine = DateOuNull(lecteur, 3);
             DateOnly? date = origine is null ? null : DateOnly.FromDateTime(origine.Value);
             var jours = Entier(lecteur, 4) ?? 0;
 
@@ -214,45 +214,45 @@ public sealed partial class LecteurChifa
         // Par patient, les produits de l'état visé (à venir s'il y en a, sinon en retard),
         // triés par échéance ; le premier donne l'échéance du patient.
         var aVenir = new List<PatientRenouvellement>();
-        var prevus = new List<PatientRenouvellement>();
+        var enRetard = new List<PatientRenouvellement>();
         foreach (var f in parPatient.Values)
         {
             // Upcoming lines take priority: a patient with any AVenir line shows only those,
             // otherwise only the EnRetard ones. The earliest Fin among them sets the patient's
             // deadline and Jours.
-            var aChoir = f.Lignes.Any(l => l.Item2 == EtatRenouvellement.AVenir);
-            var visee = aChoir ? EtatRenouvellement.AVenir : EtatRenouvellement.EnRetard;
+            var aDesAVenir = f.Lignes.Any(l => l.Item2 == EtatRenouvellement.AVenir);
+            var visee = aDesAVenir ? EtatRenouvellement.AVenir : EtatRenouvellement.EnRetard;
             var produits = f.Lignes
                 .Where(l => l.Item2 == visee)
                 .Select(l => l.Item1)
                 .OrderBy(p => p.Fin)
                 .ToList();
-            var cheval = produits[0];
+            var premier = produits[0];
 
             // A patient with an upcoming line joins aVenir, and one with only overdue lines joins
-            // prevus.
+            // enRetard.
             var patient = new PatientRenouvellement(
                 f.Nss, f.Rang,
                 f.Nom ?? "", f.Prenom ?? "",
                 BeneficiaireChifa.Lien(f.Rang),
                 visee.ToString(),
-                cheval.Fin,
-                cheval.Jours,
+                premier.Fin,
+                premier.Jours,
                 f.Valeur,
                 produits,
                 null);
-            (aChoir ? aVenir : prevus).Add(patient);
+            (aDesAVenir ? aVenir : enRetard).Add(patient);
         }
 
         // The upcoming list is ordered by ascending Jours and the overdue list by descending
         // Jours.
         aVenir.Sort((a,b) => a.Jours.CompareTo(b.Jours));
-        prevus.Sort((a, b) => b.Jours.CompareTo(a.Jours));
+        enRetard.Sort((a, b) => b.Jours.CompareTo(a.Jours));
         // Both lists are cut to PlafondRenouvellements, while the counts cover every patient. The
         // summed value covers only overdue patients.
         return new ResumeRenouvellements(
-            aVenir.Take(PlafondRenouvellements).ToList(), prevus.Take(PlafondRenouvellements).ToList(),
-            aVenir.Count, prevus.Count, prevus.Sum(p => p.Valeur), aujourdhui);
+            aVenir.Take(PlafondRenouvellements).ToList(), enRetard.Take(PlafondRenouvellements).ToList(),
+            aVenir.Count, enRetard.Count, enRetard.Sum(p => p.Valeur), aujourdhui);
     }
 
     /// <summary>Code du professionnel de santé enregistré dans les paramètres.</summary>

@@ -1,7 +1,7 @@
 /*
  * Reads the CHIFA billing database without writing to it. Each public method opens its own
  * connection from the injected provider, runs one or a few parameterised queries in sequence on
- * it, and maps the rows into protocol records. The helpers Texte, Entier and Nullable_ turn
+ * it, and maps the rows into protocol records. The helpers Texte, Entier and DateOuNull turn
  * database nulls into C# nulls and trim text. The methods share no state between calls apart from
  * the injected provider. DiagnosticLisible turns a read failure into a message meant for the user.
  */
@@ -97,11 +97,11 @@ public sealed partial class LecteurChifa(IConnexionsChifa connexions, ILogger<Le
             {
                 // count(*) is bigint, hence GetInt64 and the cast. The coalesce calls make both
                 // sums 0 on a day with no invoices, but max(date_fact) is then NULL, hence
-                // Nullable_.
+                // DateOuNull.
                 nb = (int)lecteur.GetInt64(0);
                 partCaisse = lecteur.GetDecimal(1);
                 ticket = lecteur.GetDecimal(2);
-                derniere = Nullable_(lecteur, 3);
+                derniere = DateOuNull(lecteur, 3);
             }
         }
 
@@ -225,7 +225,7 @@ public sealed partial class LecteurChifa(IConnexionsChifa connexions, ILogger<Le
     private static int? Entier(System.Data.IDataRecord ligne, int i)
         => ligne.IsDBNull(i) ? null : Convert.ToInt32(ligne.GetValue(i));
 
-    private static DateTime? Nullable_(System.Data.IDataRecord ligne, int i)
+    private static DateTime? DateOuNull(System.Data.IDataRecord ligne, int i)
         => ligne.IsDBNull(i) ? null : ligne.GetDateTime(i);
 
     public async Task<BordereauxResume> BordereauxAsync(DateOnly aujourdhui, CancellationToken jeton)
@@ -283,7 +283,7 @@ public sealed partial class LecteurChifa(IConnexionsChifa connexions, ILogger<Le
             await using NpgsqlDataReader l = await c.ExecuteReaderAsync(jeton).ConfigureAwait(false);
             while (await l.ReadAsync(jeton).ConfigureAwait(false))
             {
-                DateTime? cloture = Nullable_(l, 3);
+                DateTime? cloture = DateOuNull(l, 3);
                 // The invoice total (column 4) is passed before mont_vir (column 2), matching the
                 // record's parameter order.
                 plusAnciens.Add(new(
@@ -320,7 +320,7 @@ public sealed partial class LecteurChifa(IConnexionsChifa connexions, ILogger<Le
         while (await lecteur.ReadAsync(jeton).ConfigureAwait(false))
         {
             liste.Add(new(Texte(lecteur, 0) ?? "?", Texte(lecteur, 1), lecteur.GetDecimal(2),
-                Nullable_(lecteur, 3), Nullable_(lecteur, 4), (int)lecteur.GetInt64(5), lecteur.GetDecimal(6)));
+                DateOuNull(lecteur, 3), DateOuNull(lecteur, 4), (int)lecteur.GetInt64(5), lecteur.GetDecimal(6)));
         }
         return liste;
     }
@@ -377,7 +377,7 @@ public sealed partial class LecteurChifa(IConnexionsChifa connexions, ILogger<Le
         {
             // The timestamp is cut to its date, and a null date stays null.
             liste.Add(new(Texte(lecteur, 0) ?? "?",
-                Nullable_(lecteur, 4) is DateTime d ? DateOnly.FromDateTime(d) : null,
+                DateOuNull(lecteur, 4) is DateTime d ? DateOnly.FromDateTime(d) : null,
                 lecteur.GetDecimal(1), lecteur.GetDecimal(2), lecteur.GetDecimal(3)));
         }
         return liste;
@@ -407,7 +407,7 @@ public sealed partial class LecteurChifa(IConnexionsChifa connexions, ILogger<Le
             // decision_cm goes through Entier, so a missing decision becomes null rather than an
             // error.
             liste.Add(new(Texte(lecteur, 0) ?? "?", Entier(lecteur, 1),
-                Nullable_(lecteur, 2), Nullable_(lecteur, 3)));
+                DateOuNull(lecteur, 2), DateOuNull(lecteur, 3)));
         }
         return liste;
     }

@@ -303,15 +303,15 @@ public sealed class MiroirListeNoire
     public GarreDex.Protocol.VerdictListeNoire Consulter(string numSerie)
     {
         // Null and whitespace-only input both reduce to an empty serial number.
-        var ns = (numSerie ?? string.Empty).Trim();
-        if (ns.Length == 0)
-            return new(ns, false, DateDuMiroir, null, "Numéro de série vide.");
+        var numero = (numSerie ?? string.Empty).Trim();
+        if (numero.Length == 0)
+            return new(numero, false, DateDuMiroir, null, "Numéro de série vide.");
 
         var lignes = Lignes;
         if (lignes == 0)
-            return new(ns, false, DateDuMiroir, 0, "La liste noire n'a pas encore été recopiée sur ce poste : ce résultat ne prouve rien.");
+            return new(numero, false, DateDuMiroir, 0, "La liste noire n'a pas encore été recopiée sur ce poste : ce résultat ne prouve rien.");
 
-        return new(ns, cache.EstSurListeNoire(ns), DateDuMiroir, lignes, null);
+        return new(numero, cache.EstSurListeNoire(numero), DateDuMiroir, lignes, null);
     }
 
     private async Task<DateOnly?> DateChezChifaAsync(CancellationToken jeton)

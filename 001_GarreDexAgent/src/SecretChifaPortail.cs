@@ -378,9 +378,9 @@ public sealed class SecretChifaPortail
 
     private static Liaison? LireLiaison()
     {
-        var y = Lire<Liaison>(CheminsAgent.LiaisonPortail);
+        var liaison = Lire<Liaison>(CheminsAgent.LiaisonPortail);
         // A sealed record with an empty token counts as no link.
-        return y?.Jeton is { Length: > 0 } ? y : null;
+        return liaison?.Jeton is { Length: > 0 } ? liaison : null;
     }
 
     private static Copie? LireCopie() => Lire<Copie>(CheminsAgent.SecretChifaPortail);

@@ -29,7 +29,7 @@ namespace GarreDex.Agent;
 /// </summary>
 public sealed class ServiceCnas(ILogger<ServiceCnas> journal, ReglagesAgent reglages)
 {
-    private readonly ILogger<ServiceCnas> jl = journal;
+    private readonly ILogger<ServiceCnas> _journal = journal;
 
     public const string UrlParDefaut = "https://elhanaa.cnas.dz/IDENTIFICATION_CNAS/webresources/ident_ws";
 
@@ -74,7 +74,7 @@ public sealed class ServiceCnas(ILogger<ServiceCnas> journal, ReglagesAgent regl
         catch (OperationCanceledException) when (jeton.IsCancellationRequested) { throw; }
         catch (Exception ex)
         {
-            jl.LogDebug(ex, "Interrogation CNAS en échec pour {Bordereau}.", numBord);
+            _journal.LogDebug(ex, "Interrogation CNAS en échec pour {Bordereau}.", numBord);
             return new Resultat<EtatCnas>(null, "Service CNAS injoignable.");
         }
     }
@@ -105,7 +105,7 @@ public sealed class ServiceCnas(ILogger<ServiceCnas> journal, ReglagesAgent regl
         catch (OperationCanceledException) when (jeton.IsCancellationRequested) { throw; }
         catch (Exception ex)
         {
-            jl.LogDebug(ex, "Journal CNAS en échec pour {Bordereau}.", numBord);
+            _journal.LogDebug(ex, "Journal CNAS en échec pour {Bordereau}.", numBord);
             return new Resultat<JournalPaiementCnas>(null, "Service CNAS injoignable.");
         }
     }
