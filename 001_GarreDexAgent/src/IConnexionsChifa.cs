@@ -1,10 +1,7 @@
 /*
  * Contract for asynchronously opening a PostgreSQL connection to the CHIFA database.
  */
-using Microsoft.Data.Sqlite;
 using Npgsql;
-using GarreDex.Protocol;
-using System.Data.Common;
 
 namespace GarreDex.Agent;
 

@@ -165,7 +165,7 @@ public sealed partial class LecteurChifa
         // zeros rather than an error.
         DateOnly? depuis = null;
         int produits = 0, patients = 0, patientsUneFois = 0, factures = 0, lignes = 0, chroniques = 0;
-        decimal top20 = 0, top100 = 0, b = 0, fideles = 0, totalPatients = 0, partCaisse = 0, majoration = 0, fae = 0;
+        decimal top20 = 0, top100 = 0, totalServi = 0, fideles = 0, totalPatients = 0, partCaisse = 0, majoration = 0, fae = 0;
         var parJour = new List<LigneActivite>();
 
         // La concentration : une agrégation par produit, puis une fenêtre sur les
@@ -188,14 +188,13 @@ select max(n),
                 produits = Convert.ToInt32(lecteur.GetValue(0));
                 var c20 = lecteur.IsDBNull(1) ? 0 : lecteur.GetDecimal(1);
                 var c100 = lecteur.IsDBNull(2) ? 0 : lecteur.GetDecimal(2);
-                b = lecteur.IsDBNull(3) ? 0 : lecteur.GetDecimal(3);
-                if (b > 0)
+                totalServi = lecteur.IsDBNull(3) ? 0 : lecteur.GetDecimal(3);
+                if (totalServi > 0)
                 {
-                    // Shares of the grand total b, scaled by PlafondRenouvellements: with b = 1000
-                    // and c20 = 600, top20 is 0.6 times that constant; with fewer than 20
-                    // products, c20 equals b.
-                    top20 = PlafondRenouvellements * c20 / b;
-                    top100 = PlafondRenouvellements * c100 / b;
+                    // Shares of the grand total totalServi, in percent: with totalServi = 1000 and
+                    // c20 = 600, top20 is 60; with fewer than 20 products, c20 equals totalServi.
+                    top20 = 100m * c20 / totalServi;
+                    top100 = 100m * c100 / totalServi;
                 }
             }
         }
@@ -297,17 +296,17 @@ select max(n),
         }
 
         // Denominator of the surcharge share: with part caisse 800, majoration 150 and FAE 50, the
-        // share is 150/1000 scaled by PlafondRenouvellements, and FAE appears only in the
+        // share is 150/1000 in percent, 15, and FAE appears only in the
         // denominator.
         var partTotale = partCaisse + majoration + fae;
         // Each ratio returns 0 when its denominator is zero; lines per invoice is a plain average
         // and is not scaled.
         return new MesuresOfficine(depuis, produits, top20, top100, patients,
-            patients > 0 ? PlafondRenouvellements * (decimal)patientsUneFois / patients : 0,
-            totalPatients > 0 ? PlafondRenouvellements * fideles / totalPatients : 0,
-            factures > 0 ? PlafondRenouvellements * (decimal)chroniques / factures : 0,
+            patients > 0 ? 100m * patientsUneFois / patients : 0,
+            totalPatients > 0 ? 100m * fideles / totalPatients : 0,
+            factures > 0 ? 100m * chroniques / factures : 0,
             factures > 0 ? (decimal)lignes / factures : 0,
-            partTotale > 0 ? PlafondRenouvellements * majoration / partTotale : 0,
+            partTotale > 0 ? 100m * majoration / partTotale : 0,
             parJour);
     }
 }

@@ -10,7 +10,7 @@ public static class Program
 {
     public static async Task<int> Main(string[] args)
     {
-        var demo = (string?)null;
+        string? demo = null;
         foreach (var argument in args)
         {
             if (argument.StartsWith("--dossier=", StringComparison.Ordinal))

@@ -254,7 +254,7 @@ public sealed class VeilleurPoste(
             {
                 schemaVerifie = await VerifierSchemaAsync(jeton);
             }
-            await TiedirAsync(jeton);
+            await ReleverAsync(jeton);
             try { await creances.RafraichirAsync(jeton); }
             catch (Exception e) when (e is not OperationCanceledException)
             {
@@ -309,14 +309,14 @@ public sealed class VeilleurPoste(
     /// requêtes. Seul l'état du poste est examiné : une base injoignable ou des
     /// listes en retard sont signalées dans le journal.
     /// </summary>
-    private async Task TiedirAsync(CancellationToken jeton)
+    private async Task ReleverAsync(CancellationToken jeton)
     {
         // "etat-poste" is read first. A failed response, or an unreachable base, ends the reading
         // for this cycle. The two summaries are requested but their content is not examined.
         foreach (string type in new[] { "etat-poste", "resume-jour", "resume-mois" })
         {
             if (jeton.IsCancellationRequested) return;
-            Reponse reponse = await traiteur.TraiterAsync(new Requete(type, null, 1), jeton);
+            Reponse reponse = await traiteur.TraiterAsync(new Requete(type, null, Protocole.Version), jeton);
             if (!reponse.Ok)
             {
                 journal.LogWarning("Relevé {Type} indisponible : {Erreur}", type, reponse.Erreur);
