@@ -58,7 +58,7 @@ public static class SerieMensuelle
         return affiches;
     }
 
-    private static int Rang(int annee, int mois) => annee * MoisAffiches + (mois - 1);
+    private static int Rang(int annee, int mois) => annee * 12 + (mois - 1);
 
     /// <summary><c>null</c> pour un libellé qui n'est pas 'YYYY-MM' — <see cref="Combler"/>.</summary>
     private static int? Rang(string libelle)
@@ -69,5 +69,5 @@ public static class SerieMensuelle
     /// Reverses Rang: 24290 / 12 = 2024 and 24290 % 12 + 1 = 3, which gives "2024-03".
     /// </summary>
     private static string Libelle(int rang)
-        => $"{rang / MoisAffiches:D4}-{rang % MoisAffiches + 1:D2}";
+        => $"{rang / 12:D4}-{rang % 12 + 1:D2}";
 }

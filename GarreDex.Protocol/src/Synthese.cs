@@ -170,9 +170,9 @@ public static class SyntheseActivite
     {
         // Below twenty patients no fidelity conclusion is produced.
         if (m.PatientsServis < MinBeneficiairesPourFidelite) return null;
-        // The core size divides the patient count by MinFacturesPourSemaine, which is ten, and
-        // rounds half away from zero: 47 patients give 4.7, shown as about 5 people.
-        var noyau = (int)Math.Round((decimal)m.PatientsServis / MinFacturesPourSemaine,
+        // The core size is the 10 % of patients, rounded half away from zero: 47 patients give
+        // 4.7, shown as about 5 people.
+        var noyau = (int)Math.Round(m.PatientsServis / 10m,
             MidpointRounding.AwayFromZero);
         // When 60 % or more came only once, the conclusion switches to the warning style, and the
         // detail adds the patients who have not come back.
